@@ -18,7 +18,7 @@ namespace BI_data
     public partial class Form1 : Form
     {
         public bool Console_rej = false;
-        private string c_FileLoad = "";
+        public string c_FileLoad = "";
         private string[] spisochnyePolya;
         private object[,] dtBTX = null;
         private IContainer components;

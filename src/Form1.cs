@@ -813,11 +813,13 @@ namespace BI_data
         private void linkLabel3_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             string CurPath = "\\Full_log.txt";
+            openLog(CurPath);
         }
 
         private void linkLabel4_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             string CurPath = "\\Error_log.txt";
+            openLog(CurPath);
 
         }
 
