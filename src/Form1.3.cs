@@ -421,7 +421,7 @@ namespace BI_data
                 if (radioButton1.Checked)
                     NAME_ENTITY_GLOB_CONNECTION = "Data Source=" + BI_data.Properties.Settings.Default.Server  + ";Integrated Security=True;Initial Catalog=" + dtBTX[find_idx, 12];  // иначе активдерикторий
                 else
-                    NAME_ENTITY_GLOB_CONNECTION = "Integrated Security=False;Data Source=" + BI_data.Properties.Settings.Default.Server + "; User ID=" + BI_data.Properties.Settings.Default.UserName + ";Password=" + DeShifrovka(BI_data.Properties.Settings.Default.PSW, "PASSPHRASE", "SALT_VALUE", "SHA1", 2, "INIT_VECTOR_16CH", 256) + ";Initial Catalog=" + dtBTX[find_idx, 12];
+                    NAME_ENTITY_GLOB_CONNECTION = "Integrated Security=False;Data Source=" + BI_data.Properties.Settings.Default.Server + "; User ID=" + BI_data.Properties.Settings.Default.UserName + ";Password=" + DeShifrovka(BI_data.Properties.Settings.Default.PSW, "<encryption-password>", "<salt>", "SHA1", 2, "IV_PLACEHOLDER16", 256) + ";Initial Catalog=" + dtBTX[find_idx, 12];
 
                 SqlCommand command = null;
                 // The connection is kept in a field rather than a local, so it outlives this
@@ -443,7 +443,7 @@ namespace BI_data
             {
                 // charset=utf8 is set so the Cyrillic table names and text values round-trip
                 // through MySQL.
-                NAME_ENTITY_GLOB_CONNECTION = "Database=" + dtBTX[find_idx, 12] + ";Data Source=" + BI_data.Properties.Settings.Default.Server + ";User Id=" + BI_data.Properties.Settings.Default.UserName + ";Password=" + DeShifrovka(BI_data.Properties.Settings.Default.PSW, "PASSPHRASE", "SALT_VALUE", "SHA1", 2, "INIT_VECTOR_16CH", 256) + ";charset=utf8";
+                NAME_ENTITY_GLOB_CONNECTION = "Database=" + dtBTX[find_idx, 12] + ";Data Source=" + BI_data.Properties.Settings.Default.Server + ";User Id=" + BI_data.Properties.Settings.Default.UserName + ";Password=" + DeShifrovka(BI_data.Properties.Settings.Default.PSW, "<encryption-password>", "<salt>", "SHA1", 2, "IV_PLACEHOLDER16", 256) + ";charset=utf8";
               
                 connectMySQL = new MySqlConnection(NAME_ENTITY_GLOB_CONNECTION);
                 try
@@ -464,7 +464,7 @@ namespace BI_data
                 // The "8" log line marks that the PostgreSQL branch was reached, before the
                 // connection string is built.
                 WriteLog("8", false);
-                NAME_ENTITY_GLOB_CONNECTION = "Server=" + BI_data.Properties.Settings.Default.Server + ";Port=" + BI_data.Properties.Settings.Default.Port + ";User ID=" + BI_data.Properties.Settings.Default.UserName + ";Password=" + DeShifrovka(BI_data.Properties.Settings.Default.PSW, "PASSPHRASE", "SALT_VALUE", "SHA1", 2, "INIT_VECTOR_16CH", 256) + ";Database=" + dtBTX[find_idx, 12];
+                NAME_ENTITY_GLOB_CONNECTION = "Server=" + BI_data.Properties.Settings.Default.Server + ";Port=" + BI_data.Properties.Settings.Default.Port + ";User ID=" + BI_data.Properties.Settings.Default.UserName + ";Password=" + DeShifrovka(BI_data.Properties.Settings.Default.PSW, "<encryption-password>", "<salt>", "SHA1", 2, "IV_PLACEHOLDER16", 256) + ";Database=" + dtBTX[find_idx, 12];
                 connectPostres = new NpgsqlConnection(NAME_ENTITY_GLOB_CONNECTION);
 
                 try
