@@ -1,14 +1,137 @@
 using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
+using CefSharp;
 using CefSharp.WinForms;
+using Newtonsoft.Json;
+using BI_data.Properties;
 
 namespace BI_data
 {
     public partial class Form1 : Form
     {
-        ChromiumWebBrowser browserBitrix24(string domain) { return null; }
-        void checkStatusAuthBitrix24(object domain) { }
-        void SleepToken(string domain, bool refresh) { }
+        /// <summary>
+        /// Фоновый браузер домена: создается в потоке формы, скрыт на форме, хранится в
+        /// chrome_Bitrix24_objs. Каждая завершенная загрузка определяет статус авторизации.
+        /// </summary>
+        ChromiumWebBrowser browserBitrix24(string domain)
+        {
+            ChromiumWebBrowser cur = new ChromiumWebBrowser("https://" + domain);
+            cur.Tag = domain;
+            cur.Visible = false;
+            cur.FrameLoadEnd += chrome_Bitrix24_FrameLoadEnd;
+            Controls.Add(cur);
+            chrome_Bitrix24_objs.Add(cur);
+            return cur;
+        }
+
+        /// <summary>
+        /// Проверка авторизации пользователя в Битрикс24: загрузка https://домен в его браузере,
+        /// статус и токен ставит chrome_Bitrix24_FrameLoadEnd
+        /// </summary>
+        void checkStatusAuthBitrix24(object domain)
+        {
+            string selec = domain.ToString();
+            ChromiumWebBrowser cur = chrome_Bitrix24_objs.Find(b => (string)b.Tag == selec);
+            // Новый домен из дерева: форма в это время свободна
+            if (cur == null) cur = (ChromiumWebBrowser)Invoke(new Func<ChromiumWebBrowser>(() => browserBitrix24(selec)));
+            cur.Load("https://" + selec);
+        }
+
+        int indexBitrix24(string domain)
+        {
+            int idx = -1;
+            for (int i = 0; i < dtBTX.Length / maxColumnDtBTX; i++)
+            {
+                if (dtBTX[i, 0] == null) break;
+                if (dtBTX[i, 0].ToString() == domain) idx = i;
+            }
+            return idx;
+        }
+
+        private void chrome_Bitrix24_FrameLoadEnd(object sender, FrameLoadEndEventArgs e)
+        {
+            ChromiumWebBrowser cur = (ChromiumWebBrowser)sender;
+            string domain = (string)cur.Tag;
+            int idx = indexBitrix24(domain);
+            if (idx == -1) return;
+            string adress_CWB = e.Url.ToLower();
+
+            if (adress_CWB.Contains("?code=") || adress_CWB.Contains("&code="))
+            {
+                // Код локального приложения меняем на токен
+                string code = e.Url.Substring(e.Url.IndexOf("code=") + 5).Split('&')[0];
+                tokenBitrix24(idx, domain, "grant_type=authorization_code&code=" + code);
+            }
+            else if (e.HttpStatusCode == 0 || adress_CWB.Contains("/oauth/authorize/"))
+            {
+                dtBTX[idx, 1] = e.HttpStatusCode != 0;
+                dtBTX[idx, 9] = e.HttpStatusCode == 0 ? "Нет связи с порталом" : "Ошибка получения токена: приложение не принято порталом";
+            }
+            else
+            {
+                // Не авторизован: браузер остался на странице входа с redirect_uri на портал
+                bool status = !adress_CWB.Contains("%2f%3fauth_service_id");
+                dtBTX[idx, 1] = status;
+                dtBTX[idx, 9] = status ? "Пользователь авторизован" : "Авторизация не пройдена";
+                if (status) cur.Load("https://" + domain + "/oauth/authorize/?client_id=" + Uri.EscapeDataString(Settings.Default.LoginPortal));
+            }
+            dtBTX[idx, 11] = null;
+            if (IsHandleCreated)
+            {
+                BeginInvoke(new Action(() =>
+                {
+                    if (treeView1.SelectedNode != null && treeView1.SelectedNode.Text == domain) checkAuthBitrix24_tree();
+                }));
+            }
+        }
+
+        /// <summary>
+        /// Запрос токена: колонки 3 (токен обновления), 10 (срок) и последней 2 (токен)
+        /// </summary>
+        bool tokenBitrix24(int idx, string domain, string grant)
+        {
+            string url = "https://" + domain + "/oauth/token/?" + grant + "&client_id=" + Uri.EscapeDataString(Settings.Default.LoginPortal) + "&client_secret=" + Uri.EscapeDataString(Settings.Default.KeyPortal);
+            HttpWebResponse response = null;
+            try
+            {
+                response = (HttpWebResponse)WebRequest.Create(url).GetResponse();
+            }
+            catch (WebException we)
+            {
+                response = (HttpWebResponse)we.Response;
+            }
+            if (response == null)
+            {
+                dtBTX[idx, 9] = "Ошибка получения токена: нет связи с порталом";
+                return false;
+            }
+            string answer = new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
+            response.Close();
+            dynamic json = JsonConvert.DeserializeObject(answer);
+            if (json.access_token == null)
+            {
+                dtBTX[idx, 9] = "Ошибка получения токена: " + json.error_description;
+                return false;
+            }
+            dtBTX[idx, 3] = (string)json.refresh_token;
+            dtBTX[idx, 10] = DateTime.Now.AddSeconds((int)json.expires_in);
+            dtBTX[idx, 2] = (string)json.access_token;
+            return true;
+        }
+
+        /// <summary>
+        /// Обновляет просроченный токен домена по токену обновления до продолжения вызывающего
+        /// </summary>
+        void SleepToken(string domain, bool refresh)
+        {
+            int idx = indexBitrix24(domain);
+            if (refresh) tokenBitrix24(idx, domain, "grant_type=refresh_token&refresh_token=" + dtBTX[idx, 3]);
+        }
+
         void startBitrix24_synhron(string domain, bool export, bool b) { }
         void StartConsole(string file) { }
         void SynhronBitrixExportMSSQL(string domain, System.Data.SqlClient.SqlCommand command) { }

@@ -77,6 +77,19 @@ namespace BI_data
         }
 
         /// <summary>
+        /// Mono не показывает страницу, ставшую текущей после отсоединения текущей страницы
+        /// </summary>
+        private void tabControl1_ControlRemoved(object sender, ControlEventArgs e)
+        {
+            int idx = tabControl1.SelectedIndex;
+            BeginInvoke(new Action(() =>
+            {
+                tabControl1.SelectedIndex = 0;
+                tabControl1.SelectedIndex = idx;
+            }));
+        }
+
+        /// <summary>
         /// Путь журнала рядом с программой; CurPath как его строят linkLabel3 и linkLabel4
         /// </summary>
         string pathLog(string CurPath)

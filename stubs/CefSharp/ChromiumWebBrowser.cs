@@ -13,10 +13,12 @@ using System.Windows.Forms;
 
 namespace CefSharp
 {
-    public class LoadingStateChangedEventArgs : EventArgs
+    public class FrameLoadEndEventArgs : EventArgs
     {
-        public LoadingStateChangedEventArgs(bool isLoading) { IsLoading = isLoading; }
-        public bool IsLoading { get; private set; }
+        public FrameLoadEndEventArgs(string url, int httpStatusCode) { Url = url; HttpStatusCode = httpStatusCode; }
+        public string Url { get; private set; }
+        /// <summary>0 when no answer came (no network).</summary>
+        public int HttpStatusCode { get; private set; }
     }
 }
 
@@ -33,44 +35,58 @@ namespace CefSharp.WinForms
         static CookieContainer cookies;
         static readonly object cookieLock = new object();
 
+        bool started;
+
+        /// <summary>As Chromium, the first load starts when the control's window is made.</summary>
         public ChromiumWebBrowser(string address)
         {
             Address = address;
-            Load(address);
+            IsLoading = true;
         }
 
         public string Address { get; private set; }
 
         public bool IsLoading { get; private set; }
 
-        /// <summary>Raised on the loading thread when a load starts and when it has ended.</summary>
-        public event EventHandler<LoadingStateChangedEventArgs> LoadingStateChanged;
+        /// <summary>Raised on the loading thread when a load has ended.</summary>
+        public event EventHandler<FrameLoadEndEventArgs> FrameLoadEnd;
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            if (!started) Load(Address);
+        }
 
         public void Load(string url)
         {
+            started = true;
             IsLoading = true;
-            var handler = LoadingStateChanged;
-            if (handler != null) handler(this, new LoadingStateChangedEventArgs(true));
             new Thread(() => Fetch(url)) { IsBackground = true }.Start();
         }
 
         void Fetch(string url)
         {
             string ended = url;
+            int status = 0;
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(url);
                 request.CookieContainer = Cookies();
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
-                    ended = response.ResponseUri.ToString();
+                    ended = response.ResponseUri.OriginalString;
+                    status = (int)response.StatusCode;
                 }
                 SaveCookies();
             }
             catch (WebException ex)
             {
                 // An error page is still a page that was reached; no answer at all keeps the address.
-                if (ex.Response != null) ended = ex.Response.ResponseUri.ToString();
+                if (ex.Response != null)
+                {
+                    ended = ex.Response.ResponseUri.OriginalString;
+                    status = (int)((HttpWebResponse)ex.Response).StatusCode;
+                }
             }
             catch (Exception) { }
             Address = ended;
@@ -79,8 +95,8 @@ namespace CefSharp.WinForms
             {
                 try { BeginInvoke(new Action(Invalidate)); } catch (Exception) { }
             }
-            var handler = LoadingStateChanged;
-            if (handler != null) handler(this, new LoadingStateChangedEventArgs(false));
+            var handler = FrameLoadEnd;
+            if (handler != null) handler(this, new FrameLoadEndEventArgs(ended, status));
         }
 
         static CookieContainer Cookies()

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using CefSharp.WinForms;
 using System.Windows.Forms;
 using BI_data.Properties;
 using Xunit;
@@ -49,10 +51,11 @@ namespace BI_data.Tests
         public static List<string> Dialogs(Action act)
         {
             var seen = new List<string>();
-            var timer = new Timer { Interval = 100 };
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                // A window with a browser closes once the browser has loaded, as a user would
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !f.Controls.OfType<ChromiumWebBrowser>().Any(b => b.IsLoading)).ToList())
                 {
                     FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     seen.Add(text == null ? f.Text : (string)text.GetValue(f));
@@ -63,6 +66,51 @@ namespace BI_data.Tests
             try { act(); }
             finally { timer.Stop(); timer.Dispose(); }
             return seen;
+        }
+
+        /// <summary>Lets the form's messages run until cond holds.</summary>
+        public static void WaitFor(Func<bool> cond, int seconds = 30)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!cond())
+            {
+                if (DateTime.Now > end) throw new TimeoutException();
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>Adds a domain in the tree as a user does, and selects it; returns its row.</summary>
+        public static int AddDomain(Form1 form, string domain)
+        {
+            TreeView tree = Get<TreeView>(form, "treeView1");
+            Call(form, "linkLabel1_LinkClicked", null, null);
+            TreeNode node = tree.Nodes[0].Nodes[tree.Nodes[0].Nodes.Count - 1];
+            node.EndEdit(true);
+            node.Text = domain;
+            Call(form, "treeView1_AfterLabelEdit", tree, new NodeLabelEditEventArgs(node, domain));
+            tree.SelectedNode = node;
+            return node.Index;
+        }
+
+        /// <summary>A shown form on default settings with the stand-in's application, and a domain added.</summary>
+        public static Form1 Portal(string secret = Tests.Portal.Secret)
+        {
+            Form1 form = Fresh();
+            form.Show();
+            Get<TextBox>(form, "textBox7").Text = Tests.Portal.ClientId;
+            Get<TextBox>(form, "textBox6").Text = secret;
+            Call(form, "button20_Click", null, null);
+            AddDomain(form, "localhost");
+            WaitFor(() => Rows(form)[0, 11] == null);
+            return form;
+        }
+
+        /// <summary>Signs in from button7's window unless the domain is signed in already; waits for the token.</summary>
+        public static void SignIn(Form1 form)
+        {
+            if (!(bool)Rows(form)[0, 1]) Dialogs(() => Call(form, "button7_Click", null, null));
+            WaitFor(() => Rows(form)[0, 2] != null);
         }
 
         public static object[,] Rows(Form1 form)
