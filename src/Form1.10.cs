@@ -132,7 +132,19 @@ namespace BI_data
             if (refresh) tokenBitrix24(idx, domain, "grant_type=refresh_token&refresh_token=" + dtBTX[idx, 3]);
         }
 
-        void startBitrix24_synhron(string domain, bool export, bool b) { }
+        /// <summary>
+        /// Синхронизация с Битрикс24 домена (пусто - выбранного в дереве): export false - списки
+        /// типа из comboBox3 в comboBox4
+        /// </summary>
+        void startBitrix24_synhron(string domain, bool export, bool b)
+        {
+            if (domain == "") domain = treeView1.SelectedNode.Text;
+            if (!export)
+            {
+                SynhronBitrixSelected(domain);
+                return;
+            }
+        }
         void StartConsole(string file) { }
         void SynhronBitrixExportMSSQL(string domain, System.Data.SqlClient.SqlCommand command) { }
         void SynhronBitrixExportMySQL(string domain, MySql.Data.MySqlClient.MySqlCommand command) { }

@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using CefSharp.WinForms;
+using Newtonsoft.Json.Linq;
 using System.Windows.Forms;
 using BI_data.Properties;
 using Xunit;
@@ -111,6 +114,26 @@ namespace BI_data.Tests
         {
             if (!(bool)Rows(form)[0, 1]) Dialogs(() => Call(form, "button7_Click", null, null));
             WaitFor(() => Rows(form)[0, 2] != null);
+        }
+
+        /// <summary>Calls the portal stand-in's REST method with the domain's token.</summary>
+        public static JObject Rest(Form1 form, string call)
+        {
+            using (var web = new WebClient { Encoding = Encoding.UTF8 })
+                return JObject.Parse(web.DownloadString("https://localhost/rest/" + call + "&auth=" + Rows(form)[0, 2]));
+        }
+
+        /// <summary>The list page of the signed-in domain with list 21 ("Клиенты") of the universal lists chosen.</summary>
+        public static Form1 ListPage()
+        {
+            Form1 form = Portal();
+            SignIn(form);
+            Call(form, "button9_Click", null, null);
+            Get<ComboBox>(form, "comboBox3").SelectedIndex = 1;
+            ComboBox lists = Get<ComboBox>(form, "comboBox4");
+            lists.SelectedIndex = lists.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf("Клиенты");
+            Call(form, "button12_Click", null, null);
+            return form;
         }
 
         public static object[,] Rows(Form1 form)
