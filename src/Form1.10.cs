@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -145,7 +146,18 @@ namespace BI_data
                 return;
             }
         }
-        void StartConsole(string file) { }
+        /// <summary>
+        /// Загрузка файла в список из командной строки: список c_IBLOCK_TYPE_ID, поля c_IBLOCK_ID
+        /// домена c_DOMAIN, затем строки файла
+        /// </summary>
+        void StartConsole(string file)
+        {
+            SynhronBitrixSelected_Console(c_DOMAIN, c_IBLOCK_TYPE_ID);
+            SynhronBitrixSelectedElem_Console(c_DOMAIN, c_IBLOCK_TYPE_ID, c_IBLOCK_ID);
+            DataTable dt = LoadImportFile_Console(file);
+            if (dt == null) return;
+            LoadImport_Console(dt);
+        }
         void SynhronBitrixExportMSSQL(string domain, System.Data.SqlClient.SqlCommand command) { }
         void SynhronBitrixExportMySQL(string domain, MySql.Data.MySqlClient.MySqlCommand command) { }
         void SynhronBitrixExportPostgres(string domain, Npgsql.NpgsqlCommand command) { }

@@ -17,11 +17,21 @@ namespace BI_data
         }
 
         /// <summary>
-        /// Главная форма с режимом, заданным командной строкой
+        /// Главная форма с режимом, заданным командной строкой:
+        /// BI_data.exe файл_excel домен IBLOCK_TYPE_ID IBLOCK_ID код_поля_для_сравнения - загрузка в список
         /// </summary>
         internal static Form1 CreateForm(string[] args)
         {
             Form1 form = new Form1();
+            if (args.Length == 5)
+            {
+                form.Console_rej = true;
+                form.c_FileLoad = args[0];
+                form.c_DOMAIN = args[1];
+                form.c_IBLOCK_TYPE_ID = args[2];
+                form.c_IBLOCK_ID = args[3];
+                form.c_ID_UPDATE = args[4];
+            }
             return form;
         }
     }

@@ -50,7 +50,7 @@ namespace BI_data
                 }
             }
             // проверка если токен просрочен, ставим на паузу
-            if ((DateTime)dtBTX[v_indexDomain, 10] < DateTime.Now) SleepToken(treeView1.SelectedNode.Text, true);
+            if ((DateTime)dtBTX[v_indexDomain, 10] < DateTime.Now) SleepToken(v_careDomain, true);
             // тип информационного блока-инфоблок
             string v_IBLOCK_TYPE_ID = c_IBLOCK_TYPE_ID;
             // This flag decides the import mode. With true, rows are matched on c_ID_UPDATE and
