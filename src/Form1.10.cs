@@ -81,13 +81,23 @@ namespace BI_data
                 if (status) cur.Load("https://" + domain + "/oauth/authorize/?client_id=" + Uri.EscapeDataString(Settings.Default.LoginPortal));
             }
             dtBTX[idx, 11] = null;
-            if (IsHandleCreated)
+            refreshBitrix24(domain);
+        }
+
+        /// <summary>
+        /// Обновляет панель домена, если он выбран в дереве (из любого потока, без ожидания)
+        /// </summary>
+        void refreshBitrix24(string domain)
+        {
+            invokeBitrix24(() =>
             {
-                BeginInvoke(new Action(() =>
-                {
-                    if (treeView1.SelectedNode != null && treeView1.SelectedNode.Text == domain) checkAuthBitrix24_tree();
-                }));
-            }
+                if (treeView1.SelectedNode != null && treeView1.SelectedNode.Text == domain) checkAuthBitrix24_tree();
+            });
+        }
+
+        void invokeBitrix24(Action action)
+        {
+            if (IsHandleCreated) BeginInvoke(action);
         }
 
         /// <summary>
@@ -137,7 +147,7 @@ namespace BI_data
         /// Синхронизация с Битрикс24 домена (пусто - выбранного в дереве): export false - списки
         /// типа из comboBox3 в comboBox4
         /// </summary>
-        void startBitrix24_synhron(string domain, bool export, bool b)
+        internal void startBitrix24_synhron(string domain, bool export, bool b)
         {
             if (domain == "") domain = treeView1.SelectedNode.Text;
             if (!export)
@@ -145,6 +155,28 @@ namespace BI_data
                 SynhronBitrixSelected(domain);
                 return;
             }
+            // export true - выгрузка в базу данных (колонка 12) сохраненного типа СУБД в фоновом потоке
+            int idx = indexBitrix24(domain);
+            dtBTX[idx, 6] = "Синхронизация";
+            dtBTX[idx, 4] = "false";
+            button17.Enabled = false;
+            int typeSUBD = Settings.Default.TypeSUBD;
+            string type = typeSUBD == 2 ? "PostgreSQL" : typeSUBD == 3 ? "MySQL" : "MSSQL";
+            Thread thExport = new Thread(() =>
+            {
+                flag_EndExport = false;
+                SynhronBitrixExport(new string[] { domain, type });
+                if (flag_EndExport)
+                {
+                    dtBTX[idx, 6] = null;
+                    progressBitrix24(idx, domain, "Нет подключения к базе данных " + dtBTX[idx, 12]);
+                    invokeBitrix24(TableDataReceived);
+                    if (Console_export) invokeBitrix24(Application.Exit);
+                }
+            });
+            thExport.IsBackground = true;
+            thExport.Start();
+            thBitrix24List.Add(thExport);
         }
         /// <summary>
         /// Загрузка файла в список из командной строки: список c_IBLOCK_TYPE_ID, поля c_IBLOCK_ID
@@ -158,8 +190,5 @@ namespace BI_data
             if (dt == null) return;
             LoadImport_Console(dt);
         }
-        void SynhronBitrixExportMSSQL(string domain, System.Data.SqlClient.SqlCommand command) { }
-        void SynhronBitrixExportMySQL(string domain, MySql.Data.MySqlClient.MySqlCommand command) { }
-        void SynhronBitrixExportPostgres(string domain, Npgsql.NpgsqlCommand command) { }
     }
 }

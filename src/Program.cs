@@ -18,7 +18,8 @@ namespace BI_data
 
         /// <summary>
         /// Главная форма с режимом, заданным командной строкой:
-        /// BI_data.exe файл_excel домен IBLOCK_TYPE_ID IBLOCK_ID код_поля_для_сравнения - загрузка в список
+        /// BI_data.exe файл_excel домен IBLOCK_TYPE_ID IBLOCK_ID код_поля_для_сравнения - загрузка в список,
+        /// BI_data.exe export домен - выгрузка домена в базу данных
         /// </summary>
         internal static Form1 CreateForm(string[] args)
         {
@@ -31,6 +32,11 @@ namespace BI_data
                 form.c_IBLOCK_TYPE_ID = args[2];
                 form.c_IBLOCK_ID = args[3];
                 form.c_ID_UPDATE = args[4];
+            }
+            if (args.Length == 2 && args[0] == "export")
+            {
+                form.Console_export = true;
+                form.Shown += (sender, e) => form.startBitrix24_synhron(args[1], true, true);
             }
             return form;
         }

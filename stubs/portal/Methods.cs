@@ -12,14 +12,54 @@ namespace Portal
 
         Dictionary<string, Func<Dictionary<string, string>, JObject>> Methods()
         {
-            return new Dictionary<string, Func<Dictionary<string, string>, JObject>>
+            var methods = new Dictionary<string, Func<Dictionary<string, string>, JObject>>();
+            // CRM, users and departments: a list with filter, order and paging, or the rows of an owner id
+            foreach (JProperty method in ((JObject)store["crm"]).Properties())
+            {
+                JToken data = method.Value;
+                if (data is JArray) methods[method.Name] = q => Listed((JArray)data, q);
+                else methods[method.Name] = q => new JObject { ["result"] = data[Get(q, "id")] ?? new JArray() };
+            }
+            foreach (var method in new Dictionary<string, Func<Dictionary<string, string>, JObject>>
             {
                 ["lists.get"] = ListsGet,
                 ["lists.field.get"] = q => WithList(q, list => new JObject { ["result"] = list["fields"] }),
                 ["lists.element.get"] = q => WithList(q, list => ElementGet(list, q)),
                 ["lists.element.add"] = q => WithList(q, list => ElementSave(list, q, null)),
                 ["lists.element.update"] = q => WithList(q, list => ElementSave(list, q, q.ContainsKey("ELEMENT_ID") ? q["ELEMENT_ID"] : "")),
-            };
+            })
+                methods[method.Key] = method.Value;
+            return methods;
+        }
+
+        /// <summary>Compares as dates where both are dates, else as text.</summary>
+        static int Compare(JToken a, string b)
+        {
+            DateTimeOffset x, y;
+            if (DateTimeOffset.TryParse((string)a, out x) && DateTimeOffset.TryParse(b, out y)) return x.CompareTo(y);
+            return string.CompareOrdinal((string)a, b);
+        }
+
+        /// <summary>filter[FIELD], filter[>FIELD], filter[<FIELD] and order[FIELD]=ASC|DESC, then paging.</summary>
+        static JObject Listed(JArray data, Dictionary<string, string> q)
+        {
+            IEnumerable<JToken> items = data;
+            foreach (var p in q.Where(p => p.Key.StartsWith("filter[", StringComparison.OrdinalIgnoreCase)))
+            {
+                string field = p.Key.Substring(7).TrimEnd(']');
+                if (field.StartsWith(">")) items = items.Where(i => Compare(i[field.Substring(1)], p.Value) > 0);
+                else if (field.StartsWith("<")) items = items.Where(i => Compare(i[field.Substring(1)], p.Value) < 0);
+                else items = items.Where(i => (string)i[field] == p.Value);
+            }
+            foreach (var p in q.Where(p => p.Key.StartsWith("order[", StringComparison.OrdinalIgnoreCase)))
+            {
+                string field = p.Key.Substring(6).TrimEnd(']');
+                var sorted = items.ToList();
+                sorted.Sort((a, b) => Compare(a[field], (string)b[field]));
+                if (p.Value.ToUpper() == "DESC") sorted.Reverse();
+                items = sorted;
+            }
+            return Page(items, q);
         }
 
         static string Get(Dictionary<string, string> q, string name)

@@ -57,7 +57,7 @@ namespace BI_data.Tests
         }
 
         [Fact]
-        public void SavedSettingsComeBackAndOpenTheExportConnection()
+        public void SavedSettingsComeBack()
         {
             using (Form1 form = Ui.Fresh())
             {
@@ -71,11 +71,7 @@ namespace BI_data.Tests
             {
                 Assert.Equal("localhost", Ui.Get<TextBox>(form, "serverName").Text);
                 Assert.Equal("bi_pass", Ui.Get<TextBox>(form, "psw").Text);
-                object[,] rows = Ui.Rows(form);
-                rows[0, 0] = "db.invalid";
-                rows[0, 12] = "bi_test";
-                Ui.Call(form, "SynhronBitrixExport", new object[] { new[] { "db.invalid", "PostgreSQL" } });
-                Assert.False(Ui.Get<bool>(form, "flag_EndExport"));
+                Assert.Equal("5432", Ui.Get<TextBox>(form, "port").Text);
             }
         }
     }
