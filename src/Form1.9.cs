@@ -33,6 +33,7 @@ namespace BI_data
         public string c_IBLOCK_TYPE_ID = "";
         public string c_IBLOCK_ID = "";
         public string c_ID_UPDATE = "";
+        static readonly object logLock = new object();
 
         public Form1()
         {
@@ -117,7 +118,7 @@ namespace BI_data
         void WriteLog(string text, bool error)
         {
             string line = DateTime.Now.ToString() + " -> " + text + Environment.NewLine;
-            lock (thBitrix24List)
+            lock (logLock)
             {
                 File.AppendAllText(pathLog("\\Full_log.txt"), line);
                 if (error) File.AppendAllText(pathLog("\\Error_log.txt"), line);
