@@ -103,7 +103,7 @@ namespace BI_data
         /// <summary>
         /// Запрос токена: колонки 3 (токен обновления), 10 (срок) и последней 2 (токен)
         /// </summary>
-        bool tokenBitrix24(int idx, string domain, string grant)
+        void tokenBitrix24(int idx, string domain, string grant)
         {
             string url = "https://" + domain + "/oauth/token/?" + grant + "&client_id=" + Uri.EscapeDataString(Settings.Default.LoginPortal) + "&client_secret=" + Uri.EscapeDataString(Settings.Default.KeyPortal);
             HttpWebResponse response = null;
@@ -118,7 +118,7 @@ namespace BI_data
             if (response == null)
             {
                 dtBTX[idx, 9] = "Ошибка получения токена: нет связи с порталом";
-                return false;
+                return;
             }
             string answer = new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
             response.Close();
@@ -126,12 +126,11 @@ namespace BI_data
             if (json.access_token == null)
             {
                 dtBTX[idx, 9] = "Ошибка получения токена: " + json.error_description;
-                return false;
+                return;
             }
             dtBTX[idx, 3] = (string)json.refresh_token;
             dtBTX[idx, 10] = DateTime.Now.AddSeconds((int)json.expires_in);
             dtBTX[idx, 2] = (string)json.access_token;
-            return true;
         }
 
         /// <summary>
