@@ -284,7 +284,7 @@ namespace BI_data
 
             if (number.ToString() == "")
             {
-                var comm = "create table УниверсальныеСписки_Списки (NAME_ENTITY_GLOB varchar(max),ID int, NAME varchar(max),IBLOCK_TYPE_ID varchar(max),TIMESTAMP_X datetime,ACTIVE char(1))"; 
+                var comm = "create table УниверсальныеСписки_Списки (NAME_ENTITY_GLOB longtext,ID int, NAME longtext,IBLOCK_TYPE_ID longtext,TIMESTAMP_X datetime,ACTIVE char(1))"; 
                 command.CommandText = comm;
                 try
                 {
@@ -312,7 +312,7 @@ namespace BI_data
 
             if (number.ToString() == "")
             {
-                var comm = "create table УниверсальныеСписки_Поля (NAME_ENTITY_GLOB varchar(max),FIELD_ID varchar(max), NAME varchar(max),ID_LISTS int,MULTIPLE char(1),TYPE varchar(max))";
+                var comm = "create table УниверсальныеСписки_Поля (NAME_ENTITY_GLOB longtext,FIELD_ID longtext, NAME longtext,ID_LISTS int,MULTIPLE char(1),TYPE longtext)";
                 command.CommandText = comm;
                 try
                 {
@@ -340,7 +340,7 @@ namespace BI_data
 
             if (number.ToString() == "")
             {
-                var comm = "create table УниверсальныеСписки_Элементы (NAME_ENTITY_GLOB varchar(max),ID varchar(max), NAME varchar(max),ID_LISTS int)";
+                var comm = "create table УниверсальныеСписки_Элементы (NAME_ENTITY_GLOB longtext,ID longtext, NAME longtext,ID_LISTS int)";
                 command.CommandText = comm;
                 try
                 {
@@ -368,7 +368,7 @@ namespace BI_data
 
             if (number.ToString() == "")
             {
-                var comm = "create table УниверсальныеСписки_ЗначенияЭлементов (NAME_ENTITY_GLOB varchar(max),ID_LISTS int, ELEMENT_ID int,FIELD_ID varchar(max),VALUE varchar(max))";
+                var comm = "create table УниверсальныеСписки_ЗначенияЭлементов (NAME_ENTITY_GLOB longtext,ID_LISTS int, ELEMENT_ID int,FIELD_ID longtext,VALUE longtext)";
                 command.CommandText = comm;
                 try
                 {

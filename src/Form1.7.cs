@@ -139,9 +139,8 @@ private void button17_Click(object sender, EventArgs e)
                     }
                 }
                 // The dtBTX rows run parallel to BitrixDomainAddresses, with the name in column 0.
-                // This stores the raw textbox text, while the saved setting holds the normalized
-                // label text.
-                dtBTX[nodeIndex, 12] = textBox8.Text;
+                // The row takes the same normalized label text as the saved setting.
+                if (nodeIndex != -1) dtBTX[nodeIndex, 12] = label38.Text;
 
                 // поиск существующей строки для обновления
                 bool isUpdated = false;

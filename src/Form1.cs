@@ -273,7 +273,7 @@ namespace BI_data
                         if (Console_rej == false) MessageBox.Show("Выполняется синхронизация!" + Environment.NewLine + "Для удаления текущей позиции сначала необходимо остановить процесс синхронизации");
                         return;
                     }
-                    // Moves columns 0 to 3 of each later row up by one, so dtBTX rows keep
+                    // Moves every column of each later row up by one, so dtBTX rows keep
                     // matching positions in BitrixDomainAddresses after the removal. The loop
                     // reads row i + 1 up to i = Count - 1, so dtBTX needs at least Count + 1 rows.
                     for (int i = treeView1.SelectedNode.Index; i < Properties.Settings.Default.BitrixDomainAddresses.Count; i++)
@@ -282,12 +282,13 @@ namespace BI_data
                         dtBTX[i, 1] = dtBTX[i + 1, 1];
                         dtBTX[i, 2] = dtBTX[i + 1, 2];
                         dtBTX[i, 3] = dtBTX[i + 1, 3];
+                        for (int c = 4; c < maxColumnDtBTX; c++) dtBTX[i, c] = dtBTX[i + 1, c];
                     }
                     // Remove deletes the first saved entry equal to the node text.
                     Properties.Settings.Default.BitrixDomainAddresses.Remove(treeView1.SelectedNode.Text);
                     Properties.Settings.Default.Save();
-                    // Only nodes whose text contains ".bitrix24." leave the tree.
-                    if (treeView1.SelectedNode.Text.Contains(".bitrix24.")) treeView1.SelectedNode.Remove();
+                    // Every domain node leaves the tree, as its saved entry and its row did.
+                    if (treeView1.SelectedNode.Level == 1) treeView1.SelectedNode.Remove();
                 }
             }
             else
@@ -590,6 +591,7 @@ namespace BI_data
                     form_Bitrix24.Width = 1200;
                     form_Bitrix24.Height = 900;
                     form_Bitrix24.ShowDialog();
+                    form_Bitrix24.Dispose();
                     // After that window closes, the domain's authorization flag is cleared and its
                     // background browser is reloaded, so the status has to be established again.
                     for (int i = 0; i < Properties.Settings.Default.BitrixDomainAddresses.Count; i++)

@@ -90,8 +90,7 @@ namespace BI_data.Tests
         [Fact]
         public void ExportsIntoMariaDbAndAgainWithoutDoubles()
         {
-            // CreateTablesMySQL's varchar(max) is refused by MariaDB: no list tables there
-            ExportTwice("MySQL", () => new MySqlConnection("Server=localhost;User Id=bi;Password=bi_pass;Database=bi_test;charset=utf8"), "`", "`", false);
+            ExportTwice("MySQL", () => new MySqlConnection("Server=localhost;User Id=bi;Password=bi_pass;Database=bi_test;charset=utf8"), "`", "`", true);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Linq;
 using System.Windows.Forms;
 using BI_data.Properties;
 using Xunit;
@@ -37,6 +38,32 @@ namespace BI_data.Tests
                 Assert.Equal("bitrix24steal", rows[0, 12]);
                 Assert.Equal("base2", rows[1, 12]);
                 Assert.Equal(51, rows.GetLength(0));
+            }
+        }
+
+        [Fact]
+        public void DeletingADomainMovesTheNextRowUpAndSavesItsBase()
+        {
+            Settings.Default.BitrixDomainAddresses = new StringCollection { "one.invalid", "two.invalid" };
+            Settings.Default.Databases = new StringCollection { "two.invalid#base2" };
+            Settings.Default.Save();
+            using (Form1 form = Program.CreateForm(new string[0]))
+            {
+                TreeView tree = Ui.Get<TreeView>(form, "treeView1");
+                tree.SelectedNode = tree.Nodes[0].Nodes[0];
+                Ui.Call(form, "linkLabel1_LinkClicked", null, null);
+                Assert.Equal(new[] { "two.invalid" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                object[,] rows = Ui.Rows(form);
+                Assert.Equal("two.invalid", rows[0, 0]);
+                Assert.Equal("base2", rows[0, 12]);
+
+                tree.SelectedNode = tree.Nodes[0].Nodes[0];
+                Ui.Call(form, "linkLabel5_LinkClicked", null, null);
+                Ui.Get<TextBox>(form, "textBox8").Text = " Base 3";
+                Ui.Call(form, "linkLabel5_LinkClicked", null, null);
+                Assert.Equal("base3", rows[0, 12]);
+                Settings.Default.Reload();
+                Assert.Equal(new[] { "two.invalid#base3" }, Settings.Default.Databases.Cast<string>());
             }
         }
     }
