@@ -53,6 +53,14 @@ namespace BI_data
             return idx;
         }
 
+        /// <summary>
+        /// Кодировка ответа портала; JSON без charset читается как UTF-8
+        /// </summary>
+        Encoding encodingBitrix24(HttpWebResponse response)
+        {
+            return Encoding.GetEncoding(string.IsNullOrEmpty(response.CharacterSet) ? "utf-8" : response.CharacterSet);
+        }
+
         private void chrome_Bitrix24_FrameLoadEnd(object sender, FrameLoadEndEventArgs e)
         {
             ChromiumWebBrowser cur = (ChromiumWebBrowser)sender;

@@ -70,28 +70,29 @@ namespace BI_data
             catch (WebException we)
             {
                 // On an HTTP error status the error response is kept so its JSON error body can be
-                // shown. If there is no response at all, it stays null and the next line throws.
+                // shown. Without any response the error itself is shown.
                 response = (HttpWebResponse)we.Response;
+                if (response == null) { MessageBox.Show("Ошибка: " + we.Message); return; }
             }
             Stream dataStream = response.GetResponseStream();
             StreamReader reader;
             try
             {
-                reader = new StreamReader(dataStream, Encoding.GetEncoding(response.CharacterSet));
+                reader = new StreamReader(dataStream, encodingBitrix24(response));
             }
             catch (Exception e)
             {
-                // An empty or unknown charset makes GetEncoding throw; the combo is then left
+                // An unknown charset makes GetEncoding throw; the combo is then left
                 // holding only the placeholder.
+                response.Close();
                 return;
             }
             // Read the content.  
             string responseFromServer = reader.ReadToEnd();
-            // Escaped quotes are dropped before unescaping so decoded text cannot break the JSON
-            // string.
-            responseFromServer = responseFromServer.Replace(@"\u0022", "");
+            response.Close();
+            // Escaped quotes stay escaped, so unescaping cannot break the JSON string.
+            responseFromServer = responseFromServer.Replace(@"\u0022", @"\""");
             responseFromServer = System.Text.RegularExpressions.Regex.Replace(responseFromServer, @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-            responseFromServer = responseFromServer.Replace("'", "");
 
 
 
@@ -144,9 +145,12 @@ namespace BI_data
                 if (comboBox3.SelectedIndex == 3) TypeIB = "lists_socnet";
             }
             if (TypeIB=="")return;
-            while (dtBTX[IndexSel, 2] == null)
+            // Without the portal's token (not come yet, or refused) the form shows the domain's
+            // status instead of waiting for it.
+            if (dtBTX[IndexSel, 2] == null)
             {
-                System.Threading.Thread.Sleep(1000);
+                MessageBox.Show("Токен доступа не получен: " + dtBTX[IndexSel, 9]);
+                return;
             }
             string Link = "https://" + selec + "/rest/lists.get?auth=" +dtBTX[IndexSel, 2] + "&IBLOCK_TYPE_ID=" + TypeIB;
             comboBox4.Items.Clear();
@@ -164,22 +168,24 @@ namespace BI_data
             catch (WebException we)
             {
                 response = (HttpWebResponse)we.Response;
+                if (response == null) { MessageBox.Show("Ошибка: " + we.Message); return; }
             }
             Stream dataStream = response.GetResponseStream();
             StreamReader reader;
             try
             {
-                reader = new StreamReader(dataStream, Encoding.GetEncoding(response.CharacterSet));
+                reader = new StreamReader(dataStream, encodingBitrix24(response));
             }
             catch (Exception e)
             {
+                response.Close();
                 return;
             }
             // Read the content.  
             string responseFromServer = reader.ReadToEnd();
-            responseFromServer = responseFromServer.Replace(@"\u0022", "");
+            response.Close();
+            responseFromServer = responseFromServer.Replace(@"\u0022", @"\""");
             responseFromServer = System.Text.RegularExpressions.Regex.Replace(responseFromServer, @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-            responseFromServer = responseFromServer.Replace("'","");
             
 
 

@@ -60,33 +60,34 @@ namespace BI_data
             catch (WebException ex)
             {
                 httpResponse = (System.Net.HttpWebResponse)ex.Response;
+                if (httpResponse == null) { MessageBox.Show("Ошибка: " + ex.Message); return; }
             }
             Stream streamResponse = httpResponse.GetResponseStream();
 
             StreamReader streamReader;
             try
             {
-                streamReader = new StreamReader(streamResponse, Encoding.GetEncoding(httpResponse.CharacterSet));
+                streamReader = new StreamReader(streamResponse, encodingBitrix24(httpResponse));
             }
-            catch (Exception) { return; }
+            catch (Exception) { httpResponse.Close(); return; }
 
 
 
             var responseString = streamReader.ReadToEnd();
+            httpResponse.Close();
 
 
 
-            // Escaped double quotes are dropped before unescaping, so that decoding them cannot
+            // Escaped double quotes stay escaped, so that decoding the other escapes cannot
             // break the JSON string literals.
-            responseString = responseString.Replace("\\u0022", "");
+            responseString = responseString.Replace("\\u0022", "\\\"");
 
             responseString = Regex.Replace(responseString, @"\\u([0-9A-Fa-f]{4})", m =>
                 Convert.ToChar(Convert.ToInt32(m.Groups[1].Value, 16)) + "");
-            // Single quotes are stripped from the whole text, field names included.
-            responseString = responseString.Replace("'", "");
 
 
             dynamic anw = JsonConvert.DeserializeObject(responseString);
+            if (anw.result == null) { MessageBox.Show("Ошибка: " + anw.error_description); return; }
 
 
             listBox3.Items.Clear();
@@ -132,8 +133,8 @@ namespace BI_data
             }
             #endregion
 
-            // Throws when the template has no fields, since the combo box is then empty.
-            comboBox5.SelectedIndex = 0;
+            // A template with no fields leaves the combo box empty.
+            if (comboBox5.Items.Count > 0) comboBox5.SelectedIndex = 0;
             label30.Text = "Структура шаблона списка " + comboBox4.SelectedItem.ToString();
         }
     }

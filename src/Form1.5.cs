@@ -45,12 +45,12 @@ namespace BI_data
 
             if (TypeIB == "") return;
 
-            // Blocks the calling thread once a second until column 2 of the row is filled. If it
-            // is never filled, this loop does not end, and on the UI thread the form stops
-            // responding.
-            while (dtBTX[strok, 2] == null)
+            // Without the portal's token (not come yet, or refused) the form shows the domain's
+            // status instead of waiting for it.
+            if (dtBTX[strok, 2] == null)
             {
-                System.Threading.Thread.Sleep(1000);
+                MessageBox.Show("Токен доступа не получен: " + dtBTX[strok, 9]);
+                return;
             }
 
             if (IBLOCK_ID == "")
@@ -67,33 +67,37 @@ namespace BI_data
             catch (System.Net.WebException e)
             {
                 // On HTTP error statuses the error body is still read and parsed. When there is no
-                // response at all, e.Response is null and the next line throws.
+                // response at all, the error itself is shown.
                 resp = (HttpWebResponse)e.Response;
+                if (resp == null) { MessageBox.Show("Ошибка: " + e.Message); return; }
             }
 
             Stream stream = resp.GetResponseStream();
             StreamReader sr = null;
             try
             {
-                // GetEncoding throws when the response has no usable charset, so the method
+                // GetEncoding throws when the response has an unknown charset, so the method
                 // returns and leaves the lists untouched.
-                sr = new StreamReader(stream, Encoding.GetEncoding(resp.CharacterSet));
+                sr = new StreamReader(stream, encodingBitrix24(resp));
             }
             catch (Exception)
             {
+                resp.Close();
                 return;
             }
 
             string answer = sr.ReadToEnd();
-            // Escaped quotes are removed before the unescape below. Decoding them would put raw
+            resp.Close();
+            // Escaped quotes stay escaped through the unescape below. Decoding them would put raw
             // quotes inside JSON strings and break the parse.
-            answer = answer.Replace(@"\u0022", "");
+            answer = answer.Replace(@"\u0022", @"\""");
 
             answer = Regex.Replace(answer, @"\\u([0-9A-Fa-f]{4})",
                 _ => ((char)Convert.ToInt32(_.Groups[1].Value, 16)).ToString());
-            answer = answer.Replace("'", "");
 
             dynamic jsonDT = JsonConvert.DeserializeObject(answer);
+            // An error body, such as an expired token, has no result.
+            if (jsonDT.result == null) { MessageBox.Show("Ошибка: " + jsonDT.error_description); return; }
 
             int maxColumnProfile = 4;
 
@@ -134,8 +138,8 @@ namespace BI_data
                 }
             }
 
-            // Throws when the template returned no fields.
-            comboBox5.SelectedIndex = 0;
+            // A template with no fields leaves the combo box empty.
+            if (comboBox5.Items.Count > 0) comboBox5.SelectedIndex = 0;
             label30.Text = "Структура шаблона списка " + comboBox4.SelectedItem.ToString();
         }
 
@@ -170,7 +174,7 @@ namespace BI_data
             try
             {
                 // Creates Excel via COM by class id, so Excel must be installed. Any failure is
-                // only written to the console.
+                // shown to the user.
                 Excel.Application excel = (Excel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
                 Excel.Workbook book = excel.Workbooks.Add(1);
                 excel.Visible = true;
@@ -181,9 +185,9 @@ namespace BI_data
                     sh.Cells[1, i + 1] = (listBox3.Items[i]).ToString();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Console.Write("Error");
+                MessageBox.Show("Ошибка: " + ex.Message);
             }
         }
 

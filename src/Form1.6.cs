@@ -71,12 +71,12 @@ namespace BI_data
                     int colSuc = 0;
                     string errSuc = "";
 
+                    // A 32-character hex code, a GUID without dashes, is made once for the row.
+                    // Every attempt sends the same ELEMENT_CODE, so the portal refuses a retry
+                    // of an add it already made.
+                    string item = Guid.NewGuid().ToString().Replace("-", "");
                     do
                     {
-                        // A fresh 32-character hex code, a GUID without dashes, is made on every
-                        // pass of the retry loop. Each attempt therefore sends a different
-                        // ELEMENT_CODE.
-                        string item = Guid.NewGuid().ToString().Replace("-", "");
                         string url = "https://" + Domen + "/rest/lists.element.add?auth=" + dtBTX[znDomen, 2] + "&IBLOCK_TYPE_ID=" + sposobiby + "&IBLOCK_ID=" + mass[comboBox4.SelectedIndex] + "&ELEMENT_CODE=" + item;
                         for (int j = 0; j < dataGridView2.ColumnCount; j++)
                         {
@@ -85,7 +85,7 @@ namespace BI_data
                             // listBox2 are left out of a new element.
                             if (listBox2.Items.IndexOf(listBox3.Items[j].ToString()) == -1)
                             {
-                                url = url + "&fields[" + massField[j] + "]=" + dataGridView2.Rows[i].Cells[j].Value.ToString().Trim();
+                                url = url + "&fields[" + massField[j] + "]=" + Uri.EscapeDataString(dataGridView2.Rows[i].Cells[j].Value.ToString().Trim());
                             }
                         }
 
@@ -107,6 +107,7 @@ namespace BI_data
                         catch (WebException ex)
                         {
                             response = (HttpWebResponse)ex.Response;
+                            if (response != null) response.Close();
                             errSuc = ex.Message;
                             colSuc++;
                             continue;
@@ -116,13 +117,13 @@ namespace BI_data
                         StreamReader reader;
                         try
                         {
-                            // GetEncoding throws when the response's CharacterSet is empty or
-                            // unknown. That counts as a failed attempt, and the request is sent
-                            // again.
-                            reader = new StreamReader(dataStream, Encoding.GetEncoding(response.CharacterSet));
+                            // GetEncoding throws when the response's CharacterSet is unknown.
+                            // That counts as a failed attempt, and the request is sent again.
+                            reader = new StreamReader(dataStream, encodingBitrix24(response));
                         }
                         catch (Exception ex)
                         {
+                            response.Close();
                             errSuc = ex.Message;
                             colSuc++;
                             continue;
@@ -132,11 +133,11 @@ namespace BI_data
                         // ends after one parse, whether the server reported a result or an error.
                         Success = true;
                         string responseFromServer = reader.ReadToEnd();
-                        responseFromServer = responseFromServer.Replace(@"\u0022", "");
+                        response.Close();
+                        responseFromServer = responseFromServer.Replace(@"\u0022", @"\""");
                         responseFromServer = Regex.Replace(responseFromServer,
                         @"\\u([0-9A-Fa-f]{4})",
                         m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-                        responseFromServer = responseFromServer.Replace("'", "");
 
                         string otv = "";
 
@@ -179,8 +180,10 @@ namespace BI_data
                 {
                     // This holds one row per grid column, indexed like myMassField: [k,0] is the
                     // field name and [k,1] is the current value read from the server. It is
-                    // rebuilt for every grid row.
+                    // rebuilt for every found element.
                     string[,] massElemenstSch = new string[1000, 2];
+                    // One such buffer for each found element, in the order of idObn
+                    List<string[,]> massElemenstIds = new List<string[,]>();
                     bool empty = false;
                     // Fail counts lookup attempts that got no response or an unreadable body.
                     // After 21 such attempts the row is marked done and skipped, with neither
@@ -203,7 +206,7 @@ namespace BI_data
                         // The filter takes the field and the cell value from the same index chosen
                         // in comboBox5, so that choice must point at a column that exists in both
                         // massField and the grid.
-                        string url = "https://" + Domen + "/rest/lists.element.get?auth=" + dtBTX[znDomen, 2] + "&IBLOCK_TYPE_ID=" + sposobiby + "&IBLOCK_ID=" + mass[comboBox4.SelectedIndex] + "&FILTER[" + massField[comboBox5.SelectedIndex] + "]=" + dataGridView2.Rows[i].Cells[comboBox5.SelectedIndex].Value.ToString().Trim();
+                        string url = "https://" + Domen + "/rest/lists.element.get?auth=" + dtBTX[znDomen, 2] + "&IBLOCK_TYPE_ID=" + sposobiby + "&IBLOCK_ID=" + mass[comboBox4.SelectedIndex] + "&FILTER[" + massField[comboBox5.SelectedIndex] + "]=" + Uri.EscapeDataString(dataGridView2.Rows[i].Cells[comboBox5.SelectedIndex].Value.ToString().Trim());
                         WebRequest request = WebRequest.Create(url);
                         HttpWebResponse response = null;
                         try
@@ -225,24 +228,35 @@ namespace BI_data
                         StreamReader reader;
                         try
                         {
-                            reader = new StreamReader(dataStream, Encoding.GetEncoding(response.CharacterSet));
+                            reader = new StreamReader(dataStream, encodingBitrix24(response));
                         }
                         catch (Exception ex)
                         {
+                            response.Close();
                             Fail++;
                             continue;
                         }
 
                         string responseFromServer = reader.ReadToEnd();
-                        responseFromServer = responseFromServer.Replace(@"\u0022", "");
+                        response.Close();
+                        responseFromServer = responseFromServer.Replace(@"\u0022", @"\""");
                         responseFromServer = Regex.Replace(responseFromServer,
                         @"\\u([0-9A-Fa-f]{4})",
                         m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-                        responseFromServer = responseFromServer.Replace("'", "");
 
                         string otv = "";
 
-                        dynamic result = JsonConvert.DeserializeObject(responseFromServer);
+                        dynamic result;
+                        // An error page that is not JSON counts as a failed attempt
+                        try
+                        {
+                            result = JsonConvert.DeserializeObject(responseFromServer);
+                        }
+                        catch (JsonException)
+                        {
+                            Fail++;
+                            continue;
+                        }
 
                         // An empty result list leaves add true and Success false, so the row falls
                         // through to adding a new element. A server error sets Success and skips
@@ -254,9 +268,11 @@ namespace BI_data
                                 foreach (var j1 in result.result)
                                 {
                                     int znIndex = 0;
-                                    // Every matching element's ID is kept, and each one is later
-                                    // updated with the same values.
+                                    // Every matching element's ID is kept, with its own buffer of
+                                    // the values it holds.
                                     idObn.Add(j1.ID.ToString());
+                                    massElemenstSch = new string[1000, 2];
+                                    massElemenstIds.Add(massElemenstSch);
                                     foreach (var j in j1)
                                     {
                                         znIndex = myMassField.IndexOf(j.Name);//Нашли имя текущего столбца в событии
@@ -270,9 +286,8 @@ namespace BI_data
 
                                             // PROPERTY_ fields arrive as nested objects keyed by
                                             // value id. A value that itself contains braces is
-                                            // searched for its TEXT entry. When several values or
-                                            // several found elements exist, the last one read
-                                            // overwrites the slot.
+                                            // searched for its TEXT entry. When several values
+                                            // exist, the last one read overwrites the slot.
                                             if (j.Name.ToString().Contains("PROPERTY_"))
                                             {
                                                 foreach (var i2 in j)//Если пришли свойства
@@ -369,10 +384,12 @@ namespace BI_data
 
                         if (add == false)
                         {
-                            // poz and otv are not reset between IDs. All updates for one grid row
-                            // share a single budget of 21 failed attempts.
+                            // Each ID gets its own budget of 21 failed attempts and the values
+                            // read for that element.
                             foreach (string item2 in idObn)
                             {
+                                poz = 0;
+                                massElemenstSch = massElemenstIds[idObn.IndexOf(item2)];
                                 string url = "https://" + Domen + "/rest/lists.element.update?auth=" + dtBTX[znDomen, 2] + "&IBLOCK_TYPE_ID=" + sposobiby + "&IBLOCK_ID=" + mass[comboBox4.SelectedIndex] + "&ELEMENT_ID=" + item2;
 
                                 // Fields not listed in listBox2 take the grid value. Listed,
@@ -382,10 +399,10 @@ namespace BI_data
                                 {
                                     if (listBox2.Items.IndexOf(listBox3.Items[j].ToString()) == -1)
                                     {
-                                        url = url + "&fields[" + massField[j] + "]=" + dataGridView2.Rows[i].Cells[j].Value.ToString().Trim();
+                                        url = url + "&fields[" + massField[j] + "]=" + Uri.EscapeDataString(dataGridView2.Rows[i].Cells[j].Value.ToString().Trim());
                                         continue;
                                     }
-                                    url = url + "&fields[" + massField[j] + "]=" + massElemenstSch[j, 1];
+                                    url = url + "&fields[" + massField[j] + "]=" + Uri.EscapeDataString(massElemenstSch[j, 1] ?? "");
                                 }
 
                                 do
@@ -406,6 +423,7 @@ namespace BI_data
                                     catch (WebException ex)
                                     {
                                         response = (HttpWebResponse)ex.Response;
+                                        if (response != null) response.Close();
                                         otv = ex.Message;
                                         // Update retries wait 500 ms between attempts. The add
                                         // loops retry immediately.
@@ -418,10 +436,11 @@ namespace BI_data
                                     StreamReader reader;
                                     try
                                     {
-                                        reader = new StreamReader(dataStream, Encoding.GetEncoding(response.CharacterSet));
+                                        reader = new StreamReader(dataStream, encodingBitrix24(response));
                                     }
                                     catch (Exception ex)
                                     {
+                                        response.Close();
                                         poz++;
                                         Thread.Sleep(500);
                                         otv = ex.Message;
@@ -429,11 +448,11 @@ namespace BI_data
                                     }
 
                                     string responseFromServer = reader.ReadToEnd();
-                                    responseFromServer = responseFromServer.Replace(@"\u0022", "");
+                                    response.Close();
+                                    responseFromServer = responseFromServer.Replace(@"\u0022", @"\""");
                                     responseFromServer = Regex.Replace(responseFromServer,
                                     @"\\u([0-9A-Fa-f]{4})",
                                     m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-                                    responseFromServer = responseFromServer.Replace("'", "");
 
                                     otv = "";
                                     dynamic result = JsonConvert.DeserializeObject(responseFromServer);
@@ -465,7 +484,7 @@ namespace BI_data
                             {
                                 if (listBox2.Items.IndexOf(listBox3.Items[j].ToString()) == -1)
                                 {
-                                    url = url + "&fields[" + massField[j] + "]=" + dataGridView2.Rows[i].Cells[j].Value.ToString().Trim();
+                                    url = url + "&fields[" + massField[j] + "]=" + Uri.EscapeDataString(dataGridView2.Rows[i].Cells[j].Value.ToString().Trim());
                                 }
                             }
 
@@ -486,6 +505,7 @@ namespace BI_data
                                 catch (WebException ex)
                                 {
                                     response = (HttpWebResponse)ex.Response;
+                                    if (response != null) response.Close();
                                     otv = ex.Message;
                                     fails++;
                                     continue;
@@ -495,21 +515,22 @@ namespace BI_data
                                 StreamReader reader;
                                 try
                                 {
-                                    reader = new StreamReader(dataStream, Encoding.GetEncoding(response.CharacterSet));
+                                    reader = new StreamReader(dataStream, encodingBitrix24(response));
                                 }
                                 catch (Exception ex)
                                 {
+                                    response.Close();
                                     fails++;
                                     otv = ex.Message;
                                     continue;
                                 }
 
                                 string responseFromServer = reader.ReadToEnd();
-                                responseFromServer = responseFromServer.Replace(@"\u0022", "");
+                                response.Close();
+                                responseFromServer = responseFromServer.Replace(@"\u0022", @"\""");
                                 responseFromServer = Regex.Replace(responseFromServer,
                                 @"\\u([0-9A-Fa-f]{4})",
                                 m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-                                responseFromServer = responseFromServer.Replace("'", "");
 
                                 otv = "";
                                 dynamic result = JsonConvert.DeserializeObject(responseFromServer);

@@ -38,8 +38,6 @@ namespace BI_data
         public Form1()
         {
             InitializeComponent();
-            // Ответы REST не закрываются после чтения; под Mono каждый держит соединение с порталом
-            System.Net.ServicePointManager.DefaultConnectionLimit = 1000;
             // Строка на домен и одна лишняя: цикл удаления в linkLabel1_LinkClicked читает i + 1
             dtBTX = new object[maxidx + 1, maxColumnDtBTX];
 

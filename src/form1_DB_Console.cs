@@ -65,12 +65,12 @@ namespace BI_data
                     bool v_success = false;
                     int v_retryLoadData = 0;
                     string v_errorMessage = "";
+                    // The element code is made once for the row, so a retried add sends the code
+                    // of the earlier try and the portal refuses a second element. Example: a
+                    // 36-character GUID minus its 4 hyphens gives 32 hex characters.
+                    string v_CodeUPDATE = Guid.NewGuid().ToString().Replace("-", "");
                     while (true)
                     {
-                        // A fresh element code is made on every attempt, so a retried add never
-                        // reuses the code of an earlier try. Example: a 36-character GUID minus
-                        // its 4 hyphens gives 32 hex characters.
-                        string v_CodeUPDATE = Guid.NewGuid().ToString().Replace("-", "");
                         // будем перебирать все значения. формируем адрес запроса
                         string v_request = "https://" + v_careDomain + "/rest/lists.element.add?auth=" + dtBTX[v_indexDomain, 2] + "&IBLOCK_TYPE_ID=" + v_IBLOCK_TYPE_ID + "&IBLOCK_ID=" + c_IBLOCK_ID + "&ELEMENT_CODE=" + v_CodeUPDATE;
 
@@ -106,12 +106,13 @@ namespace BI_data
                         {
                             // получаем ответ об ошибке
                             v_resp = (HttpWebResponse)err.Response;
+                            if (v_resp != null) v_resp.Close();
                             // если токен устарел то получим ошибку 401
                             v_errorMessage = err.Message;
 
                             // делаем +1 попыток и пытаемся запросить данные заново
                             v_retryLoadData++;
-                            // Restarting the loop rebuilds the whole URL, including a new element
+                            // Restarting the loop rebuilds the whole URL with the same element
                             // code.
                             continue;
                         }
@@ -120,10 +121,11 @@ namespace BI_data
                         StreamReader v_reader;
                         try
                         {
-                            v_reader = new StreamReader(v_responseStream, Encoding.GetEncoding(v_resp.CharacterSet));
+                            v_reader = new StreamReader(v_responseStream, encodingBitrix24(v_resp));
                         }
                         catch (Exception err)
                         {
+                            v_resp.Close();
                             // делаем +1 попыток и пытаемся запросить данные заново
                             v_errorMessage = err.Message;
                             v_retryLoadData++;
@@ -135,14 +137,13 @@ namespace BI_data
                         v_success = true;
 
                         string v_response = v_reader.ReadToEnd();
-                        // Escaped double quotes are dropped before the other escapes are decoded.
+                        v_resp.Close();
+                        // Escaped double quotes stay escaped while the other escapes are decoded.
                         // Otherwise decoding would put raw quotes inside JSON strings and break
                         // the parse.
-                        v_response = v_response.Replace("\\u0022", "");
+                        v_response = v_response.Replace("\\u0022", "\\\"");
                         // Convert muliple \u0022,1 character on line
                         v_response = System.Text.RegularExpressions.Regex.Replace(v_response, @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-                        // Apostrophes are removed from the whole response text, values included.
-                        v_response = v_response.Replace("'", "");
                         string v_message = "";
                         // Конвертируем строку в JSON для дальнейшего парсинга
                         dynamic datasjl = JsonConvert.DeserializeObject(v_response);
@@ -192,6 +193,8 @@ namespace BI_data
                 {
                     // количество элементов в таблице 1000
                     string[,] v_requestElementJson = new string[1000, 2];
+                    // такой массив для каждого найденного элемента, в порядке v_ListElementId
+                    List<string[,]> v_ListElementJson = new List<string[,]>();
                     bool v_success = false;
                     int v_retryGetData = 0;
                     bool v_goAdd = true;
@@ -227,27 +230,44 @@ namespace BI_data
                         {
                             v_resp = (HttpWebResponse)err.Response;
                         }
+                        // нет ответа (сеть): делаем +1 попыток и пытаемся запросить данные заново
+                        if (v_resp == null)
+                        {
+                            v_retryGetData++;
+                            continue;
+                        }
 
                         Stream v_responseStream = v_resp.GetResponseStream();
                         StreamReader v_reader;
                         try
                         {
-                            v_reader = new StreamReader(v_responseStream, Encoding.GetEncoding(v_resp.CharacterSet));
+                            v_reader = new StreamReader(v_responseStream, encodingBitrix24(v_resp));
                         }
                         catch (Exception)
                         {
+                            v_resp.Close();
                             // делаем +1 попыток и пытаемся запросить данные заново
                             v_retryGetData++;
                             continue;
                         }
 
                         string v_response = v_reader.ReadToEnd();
-                        v_response = v_response.Replace("\\u0022", "");
+                        v_resp.Close();
+                        v_response = v_response.Replace("\\u0022", "\\\"");
                         // Convert muliple \u0022,1 character on line
                         v_response = System.Text.RegularExpressions.Regex.Replace(v_response, @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-                        v_response = v_response.Replace("'", "");
                         // Конвертируем строку в JSON для дальнейшего парсинга
-                        dynamic datasjl = JsonConvert.DeserializeObject(v_response);
+                        dynamic datasjl;
+                        try
+                        {
+                            datasjl = JsonConvert.DeserializeObject(v_response);
+                        }
+                        catch (JsonException)
+                        {
+                            // ответ не JSON (страница ошибки): делаем +1 попыток
+                            v_retryGetData++;
+                            continue;
+                        }
                         // если ответ не равен нуль, то запрос выполнен
                         if (datasjl.result != null)
                         {
@@ -260,6 +280,8 @@ namespace BI_data
                                     // будем перебирать поля на совпадения по массиву в котором содержаться значений
                                     int v_indexRequestElementJson = 0;
                                     v_ListElementId.Add(valueDataResult.ID.ToString());
+                                    v_requestElementJson = new string[1000, 2];
+                                    v_ListElementJson.Add(v_requestElementJson);
                                     foreach (var valueData in valueDataResult)
                                     {
                                         // Only fields whose names appear among the headers are
@@ -366,6 +388,9 @@ namespace BI_data
                     {
                         foreach (string value in v_ListElementId)
                         {
+                            // у каждого элемента свои попытки и свои значения
+                            v_retryUpdate = 0;
+                            v_requestElementJson = v_ListElementJson[v_ListElementId.IndexOf(value)];
                             // строим запрос
                             v_request = "https://" + v_careDomain + "/rest/lists.element.update?auth=" + dtBTX[v_indexDomain, 2] + "&IBLOCK_TYPE_ID=" + v_IBLOCK_TYPE_ID + "&IBLOCK_ID=" + c_IBLOCK_ID + "&ELEMENT_ID=" + value;
                             for (int vc13_I = 0; vc13_I < dr.Columns.Count; vc13_I++)
@@ -405,6 +430,7 @@ namespace BI_data
                                 catch (WebException err)
                                 {
                                     v_resp = (HttpWebResponse)err.Response;
+                                    if (v_resp != null) v_resp.Close();
                                     // делаем +1 попыток и пытаемся запросить данные заново
                                     v_retryUpdate++;
                                     continue;
@@ -414,20 +440,21 @@ namespace BI_data
                                 StreamReader v_reader;
                                 try
                                 {
-                                    v_reader = new StreamReader(v_responseStream, Encoding.GetEncoding(v_resp.CharacterSet));
+                                    v_reader = new StreamReader(v_responseStream, encodingBitrix24(v_resp));
                                 }
                                 catch (Exception)
                                 {
+                                    v_resp.Close();
                                     // делаем +1 попыток и пытаемся запросить данные заново
                                     v_retryUpdate++;
                                     continue;
                                 }
 
                                 string v_response = v_reader.ReadToEnd();
-                                v_response = v_response.Replace("\\u0022", "");
+                                v_resp.Close();
+                                v_response = v_response.Replace("\\u0022", "\\\"");
                                 // Convert muliple \u0022,1 character on line
                                 v_response = System.Text.RegularExpressions.Regex.Replace(v_response, @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-                                v_response = v_response.Replace("'", "");
                                 string v_message = "";
                                 // Конвертируем строку в JSON для дальнейшего парсинга
                                 dynamic datasjl = JsonConvert.DeserializeObject(v_response);
@@ -488,6 +515,7 @@ namespace BI_data
                             {
                                 // получаем ответ об ошибке
                                 v_resp = (HttpWebResponse)err.Response;
+                                if (v_resp != null) v_resp.Close();
                                 // если токен устарел то получим ошибку 401
                                 // делаем +1 попыток и пытаемся запросить данные заново
                                 vc12_I++;
@@ -498,20 +526,21 @@ namespace BI_data
                             StreamReader v_reader;
                             try
                             {
-                                v_reader = new StreamReader(v_responseStream, Encoding.GetEncoding(v_resp.CharacterSet));
+                                v_reader = new StreamReader(v_responseStream, encodingBitrix24(v_resp));
                             }
                             catch (Exception)
                             {
+                                v_resp.Close();
                                 // делаем +1 попыток и пытаемся запросить данные заново
                                 vc12_I++;
                                 continue;
                             }
 
                             string v_response = v_reader.ReadToEnd();
-                            v_response = v_response.Replace("\\u0022", "");
+                            v_resp.Close();
+                            v_response = v_response.Replace("\\u0022", "\\\"");
                             // Convert muliple \u0022,1 character on line
                             v_response = System.Text.RegularExpressions.Regex.Replace(v_response, @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-                            v_response = v_response.Replace("'", "");
                             // Конвертируем строку в JSON для дальнейшего парсинга
                             dynamic datasjl = JsonConvert.DeserializeObject(v_response);
                             // если ответ не равен нуль, то в ответе объект создан

@@ -86,6 +86,7 @@ namespace CefSharp.WinForms
                 {
                     ended = ex.Response.ResponseUri.OriginalString;
                     status = (int)((HttpWebResponse)ex.Response).StatusCode;
+                    ex.Response.Close();
                 }
             }
             catch (Exception) { }

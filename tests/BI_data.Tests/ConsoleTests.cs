@@ -46,6 +46,23 @@ namespace BI_data.Tests
         }
 
         [Fact]
+        public void KeepsTheProtectedValuesOfEachFoundElement()
+        {
+            string inn;
+            using (Form1 signedIn = Ui.Portal())
+            {
+                Ui.SignIn(signedIn);
+                inn = ImportTests.TwoElementsOfOneInn(signedIn);
+            }
+            JObject found;
+            string log = Import(Xlsx.Write(new[] { "ИНН", "Название" }, new[] { inn, "ЗАО Консоль" }), out found);
+
+            Assert.Equal(2, log.Split('\n').Count(l => l.Contains("Строка 1: Обновлен элемент")));
+            Assert.Equal(ImportTests.Managers, found["result"].Where(e => ((JObject)e["PROPERTY_101"]).Properties().Single().Value.ToString() == inn)
+                .Select(e => ((JObject)e["PROPERTY_104"]).Properties().Single().Value.ToString()));
+        }
+
+        [Fact]
         public void UnreadableFileStopsTheImport()
         {
             JObject found;

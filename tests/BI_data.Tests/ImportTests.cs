@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
@@ -80,6 +81,63 @@ namespace BI_data.Tests
                 Assert.Equal("2", Value(updated, "PROPERTY_103"));
                 Assert.Equal(new DateTime(2024, 3, 1), DateTime.Parse(Value(updated, "PROPERTY_102")));
                 Assert.Equal("АО Василек", (string)Element(form, inn)["NAME"]);
+            }
+        }
+
+        public static readonly string[] Managers = { "О'Нил \"старший\"", "Смит & сын" };
+
+        /// <summary>Adds an element for each of Managers, all with the same ИНН; returns it.</summary>
+        public static string TwoElementsOfOneInn(Form1 form)
+        {
+            string inn = Inn();
+            foreach (string manager in Managers)
+                Ui.Rest(form, "lists.element.add?IBLOCK_TYPE_ID=lists&IBLOCK_ID=21&fields[NAME]=x&fields[PROPERTY_101]=" + inn + "&fields[PROPERTY_104]=" + Uri.EscapeDataString(manager));
+            return inn;
+        }
+
+        [Fact]
+        public void KeyModeKeepsTheProtectedValuesOfEachFoundElement()
+        {
+            using (Form1 form = Ui.ListPage())
+            {
+                string inn = TwoElementsOfOneInn(form);
+                ComboBox key = Ui.Get<ComboBox>(form, "comboBox5");
+                key.SelectedIndex = key.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf("ИНН");
+                string[] log = Upload(form, Xlsx.Write(new[] { "ИНН", "Название" }, new[] { inn, "Рога & Копыта" }));
+
+                Assert.Equal(2, log.Count(l => l.StartsWith("Строка 1: Обновлен элемент")));
+                JToken[] found = Ui.Rest(form, "lists.element.get?IBLOCK_TYPE_ID=lists&IBLOCK_ID=21&FILTER[PROPERTY_101]=" + inn)["result"].ToArray();
+                Assert.Equal(new[] { "Рога & Копыта", "Рога & Копыта" }, found.Select(e => (string)e["NAME"]));
+                Assert.Equal(Managers, found.Select(e => Value(e, "PROPERTY_104")));
+            }
+        }
+
+        [Fact]
+        public void LoadersShowThePortalsErrors()
+        {
+            using (Form1 form = Ui.Portal())
+            {
+                Ui.SignIn(form);
+                Ui.Rows(form)[0, 2] = "expired";
+                Assert.Equal(new[] { "Ошибка: invalid_token", "Ошибка: The access token provided is invalid." }, Ui.Dialogs(() =>
+                {
+                    Ui.Get<ComboBox>(form, "comboBox3").SelectedIndex = 1;
+                    Ui.Call(form, "SynhronBitrixSelectedElem", "localhost", "lists", "21");
+                }));
+            }
+            // A portal that can't be reached
+            using (Form1 form = Ui.Fresh())
+            {
+                form.Show();
+                Ui.Rows(form)[Ui.AddDomain(form, "portal.invalid"), 2] = "token";
+                List<string> seen = Ui.Dialogs(() =>
+                {
+                    Ui.Get<ComboBox>(form, "comboBox3").SelectedIndex = 1;
+                    Ui.Call(form, "SynhronBitrixSelectedElem", "portal.invalid", "lists", "21");
+                    Ui.Call(form, "SynhronBitrixSelected_Console", "portal.invalid", "lists");
+                    Ui.Call(form, "SynhronBitrixSelectedElem_Console", "portal.invalid", "lists", "21");
+                });
+                Assert.Equal(4, seen.Count(m => m.StartsWith("Ошибка: ")));
             }
         }
     }

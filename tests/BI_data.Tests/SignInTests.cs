@@ -60,6 +60,10 @@ namespace BI_data.Tests
                 Ui.WaitFor(() => ((string)Ui.Rows(form)[0, 9]).StartsWith("Ошибка получения токена"));
                 Assert.Contains("client_secret", (string)Ui.Rows(form)[0, 9]);
                 Assert.Null(Ui.Rows(form)[0, 2]);
+
+                // The list page doesn't wait for a token that won't come
+                Ui.Call(form, "button9_Click", null, null);
+                Assert.StartsWith("Токен доступа не получен: Ошибка получения токена", Assert.Single(Ui.Dialogs(() => Ui.Get<ComboBox>(form, "comboBox3").SelectedIndex = 1)));
             }
         }
     }
