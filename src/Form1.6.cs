@@ -216,7 +216,8 @@ namespace BI_data
                         catch (WebException ex)
                         {
                             // An HTTP error status still returns a response whose body is read and
-                            // parsed below. Only a missing response counts toward Fail.
+                            // parsed below. A missing response or a body that is not JSON counts
+                            // toward Fail.
                             response = (HttpWebResponse)ex.Response;
                         }
                         if (response == null)
