@@ -67,7 +67,6 @@ namespace BI_data
             {
                 for (int i = 0; i < dataGridView2.RowCount; i++)
                 {
-                    bool Success = false;
                     int colSuc = 0;
                     string errSuc = "";
 
@@ -129,9 +128,8 @@ namespace BI_data
                             continue;
                         }
 
-                        // Success is set as soon as a body can be read. From here the loop always
-                        // ends after one parse, whether the server reported a result or an error.
-                        Success = true;
+                        // Once a body can be read, the loop always ends after one parse, whether
+                        // the server reported a result or an error.
                         string responseFromServer = reader.ReadToEnd();
                         response.Close();
                         responseFromServer = responseFromServer.Replace(@"\u0022", @"\""");
@@ -184,7 +182,6 @@ namespace BI_data
                     string[,] massElemenstSch = new string[1000, 2];
                     // One such buffer for each found element, in the order of idObn
                     List<string[,]> massElemenstIds = new List<string[,]>();
-                    bool empty = false;
                     // Fail counts lookup attempts that got no response or an unreadable body.
                     // After 21 such attempts the row is marked done and skipped, with neither
                     // update nor add.

@@ -62,7 +62,6 @@ namespace BI_data
             {
                 for (vc15_I = 0; vc15_I < dr.Rows.Count; vc15_I++)
                 {
-                    bool v_success = false;
                     int v_retryLoadData = 0;
                     string v_errorMessage = "";
                     // The element code is made once for the row, so a retried add sends the code
@@ -131,10 +130,6 @@ namespace BI_data
                             v_retryLoadData++;
                             continue;
                         }
-
-                        // This is set as soon as a reader exists, before the response is read or
-                        // parsed.
-                        v_success = true;
 
                         string v_response = v_reader.ReadToEnd();
                         v_resp.Close();

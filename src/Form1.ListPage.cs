@@ -99,8 +99,6 @@ namespace BI_data
             // An error body, such as an expired token, has no result.
             if (jsonDT.result == null) { MessageBox.Show("Ошибка: " + jsonDT.error_description); return; }
 
-            int maxColumnProfile = 4;
-
             listBox3.Items.Clear();
             comboBox5.Items.Clear();
             int nstr = 0;
@@ -222,7 +220,6 @@ namespace BI_data
 
         private void button12_Click(object sender, EventArgs e)
         {
-            DateTime startTime = DateTime.Now;
             tabPage9.Parent = tabPage8.Parent;
             tabPage8.Parent = null;
         }

@@ -36,11 +36,6 @@ namespace BI_data
             // The main browser requests the sign-in page again only after the login window is
             // gone.
             chrome_YandexMetrika.Load("https://passport.yandex.ru");
-
-
-
-            string lo1 = "";
-
         }
 
         private void button_Auth_GoogleAnalitycs_Click(object sender, EventArgs e)
@@ -58,8 +53,6 @@ namespace BI_data
             form_GoogleAnalitycs.ShowDialog();
             form_GoogleAnalitycs.Dispose();
             chrome_GoogleAnalitycs.Load("https://accounts.google.com");
-
-            string lo = "";
         }
 
         private void button1_Click(object sender, EventArgs e)
@@ -456,11 +449,6 @@ namespace BI_data
                 textBox8.Visible = false;
 
             }
-
-
-
-            string lo = "";
-
         }
 
 
@@ -488,7 +476,6 @@ namespace BI_data
             // being saved.
             if (e.Label != null)
             {
-                TreeNode tn = new TreeNode("Битрикс24");
                 Properties.Settings.Default.BitrixDomainAddresses.Add(e.Label);
                 Properties.Settings.Default.Save();
                 // The domain was just appended, so its dtBTX row is the last index of
@@ -797,7 +784,6 @@ namespace BI_data
 
         private void dateTimePicker1_CursorChanged(object sender, EventArgs e)
         {
-            string fff = "";
         }
 
 
@@ -879,20 +865,7 @@ namespace BI_data
 
             portCon.Close();
 
-            // Здесь удет вывода доп. информации для отладки
-
-
             listBox1.Items.Clear();
-            foreach (DataRow Rows in dt.Rows)
-            {
-                object[] ItemArray = Rows.ItemArray;
-                foreach (object Value in ItemArray)
-                {
-                    string le = "";
-                }
-            }
-            // Здесь окончание вывода доп-й информации для отладки
-            bool h = false;
             // Получаем список полей и типов полей
             List<string> listListFields = new List<string>();
             for (int h1 = 0; h1 < listBox3.Items.Count; h1++)
@@ -950,7 +923,6 @@ namespace BI_data
                                 currow.ItemArray = currows;
                             }
                         }
-                        string dd1 = "";
                     }
                 }
             }
@@ -1075,21 +1047,7 @@ namespace BI_data
 
 
 
-            // Здесь удет вывода доп. информации для отладки
-
-
             listBox1.Items.Clear();
-            foreach (DataRow Rows in tb.Rows)
-            {
-                object[] ItemArray = Rows.ItemArray;
-                foreach (object Value in ItemArray)
-                {
-                    string le = "";
-                }
-
-            }
-            // Здесь окончание вывода доп-й информации для отладки
-            bool h = false;
             // Получаем список полей и типов полей
             List<string> listListFields = new List<string>();
             for (int h1 = 0; h1 < listBox3.Items.Count; h1++)
@@ -1100,8 +1058,6 @@ namespace BI_data
             // Здесь мы переводим дату и время в правильный формат
 
             List<int> idxFieldForRemove = new List<int>(); // id для Колонок на удаление
-            int[] idxCol_dt = new int[1000];
-            int idx_dty = 0;
             for (int a = 0; a < tb.Columns.Count; a++)
             {
                 DataColumn column = tb.Columns[a];
@@ -1124,11 +1080,9 @@ namespace BI_data
                         tb.Columns[idx].DataType = System.Type.GetType(TypeDT);
                         int startIdxMOD = column.Ordinal;
                         // Сохраняем на удаление неСубд полей
-                        idxCol_dt[idx_dty] = startIdxMOD;
                         // Ordinal of the original text column, recorded so it can be removed after
                         // the conversion pass.
                         idxFieldForRemove.Add(startIdxMOD);
-                        idx_dty++;
                         foreach (DataRow currow in tb.Rows)
                         {
                             object[] currows = currow.ItemArray;
@@ -1147,7 +1101,6 @@ namespace BI_data
 
                             }
                         }
-                        string dd1 = "";
                     }
                 }
             }
@@ -1235,14 +1188,6 @@ namespace BI_data
 
         private void button6_Click_2(object sender, EventArgs e)
         {
-            List<DataColumn> idxCol_for_Insert = new List<DataColumn>();
-
-            // One empty slot per field listed in listBox3.
-            for (int o = 0; o < listBox3.Items.Count; o++)   // Здесь мы определяем сколько столбцов будет выгружено при чтении таблицы
-            {
-                idxCol_for_Insert.Add(null);
-            }
-
             OpenFileDialog newOF = new OpenFileDialog();
             newOF.DefaultExt = "*.xlsx;*.xls";
             newOF.Filter = "Excel 2007(*.xlsx)|*.xlsx|Excel 2003(*.xls)|*.xls";
