@@ -73,10 +73,10 @@ namespace BI_data
                     // A 32-character hex code, a GUID without dashes, is made once for the row.
                     // Every attempt sends the same ELEMENT_CODE, so the portal refuses a retry
                     // of an add it already made.
-                    string item = Guid.NewGuid().ToString().Replace("-", "");
+                    string elementCode = Guid.NewGuid().ToString().Replace("-", "");
                     do
                     {
-                        string url = "https://" + Domen + "/rest/lists.element.add?auth=" + dtBTX[znDomen, 2] + "&IBLOCK_TYPE_ID=" + sposobiby + "&IBLOCK_ID=" + mass[comboBox4.SelectedIndex] + "&ELEMENT_CODE=" + item;
+                        string url = "https://" + Domen + "/rest/lists.element.add?auth=" + dtBTX[znDomen, 2] + "&IBLOCK_TYPE_ID=" + sposobiby + "&IBLOCK_ID=" + mass[comboBox4.SelectedIndex] + "&ELEMENT_CODE=" + elementCode;
                         for (int j = 0; j < dataGridView2.ColumnCount; j++)
                         {
                             // Column j of the grid, listBox3 item j and massField[j] are taken to
@@ -179,9 +179,9 @@ namespace BI_data
                     // This holds one row per grid column, indexed like myMassField: [k,0] is the
                     // field name and [k,1] is the current value read from the server. It is
                     // rebuilt for every found element.
-                    string[,] massElemenstSch = new string[1000, 2];
+                    string[,] massElementsSch = new string[1000, 2];
                     // One such buffer for each found element, in the order of idObn
-                    List<string[,]> massElemenstIds = new List<string[,]>();
+                    List<string[,]> massElementsIds = new List<string[,]>();
                     // Fail counts lookup attempts that got no response or an unreadable body.
                     // After 21 such attempts the row is marked done and skipped, with neither
                     // update nor add.
@@ -269,8 +269,8 @@ namespace BI_data
                                     // Every matching element's ID is kept, with its own buffer of
                                     // the values it holds.
                                     idObn.Add(j1.ID.ToString());
-                                    massElemenstSch = new string[1000, 2];
-                                    massElemenstIds.Add(massElemenstSch);
+                                    massElementsSch = new string[1000, 2];
+                                    massElementsIds.Add(massElementsSch);
                                     foreach (var j in j1)
                                     {
                                         znIndex = myMassField.IndexOf(j.Name);//Нашли имя текущего столбца в событии
@@ -280,7 +280,7 @@ namespace BI_data
                                         }
                                         else
                                         {
-                                            massElemenstSch[znIndex, 0] = j.Name;
+                                            massElementsSch[znIndex, 0] = j.Name;
 
                                             // PROPERTY_ fields arrive as nested objects keyed by
                                             // value id. A value that itself contains braces is
@@ -292,19 +292,19 @@ namespace BI_data
                                                 {
                                                     foreach (var i3 in i2)
                                                     {
-                                                        string q = i3.Value.ToString();
-                                                        if (q == "")
+                                                        string valueProperty = i3.Value.ToString();
+                                                        if (valueProperty == "")
                                                         {
                                                             // An empty value only changes the local string, so
-                                                            // the slot in massElemenstSch stays null. It is
+                                                            // the slot in massElementsSch stays null. It is
                                                             // later sent as an empty field value.
-                                                            q = "NULL";
+                                                            valueProperty = "NULL";
                                                         }
                                                         else
                                                         {
-                                                            q = (q ?? "").ToString();
+                                                            valueProperty = (valueProperty ?? "").ToString();
 
-                                                            if (q.Contains("{"))
+                                                            if (valueProperty.Contains("{"))
                                                             {
                                                                 foreach (var i4 in i3)
                                                                 {
@@ -313,15 +313,15 @@ namespace BI_data
                                                                         //Если пришло значение типа List
                                                                         if (i5.Name == "TEXT")
                                                                         {
-                                                                            string uui = i5.Value.ToString();
-                                                                            if (uui == "")
+                                                                            string valueText = i5.Value.ToString();
+                                                                            if (valueText == "")
                                                                             {
-                                                                                uui = "NULL";
+                                                                                valueText = "NULL";
                                                                             }
                                                                             else
                                                                             {
-                                                                                uui = (uui ?? "").ToString();
-                                                                                massElemenstSch[znIndex, 1] = uui;
+                                                                                valueText = (valueText ?? "").ToString();
+                                                                                massElementsSch[znIndex, 1] = valueText;
                                                                             }
                                                                         }
                                                                     }
@@ -330,7 +330,7 @@ namespace BI_data
                                                             }
                                                             else
                                                             {
-                                                                massElemenstSch[znIndex, 1] = q;
+                                                                massElementsSch[znIndex, 1] = valueProperty;
                                                             }
                                                         }
 
@@ -339,15 +339,15 @@ namespace BI_data
                                             }
                                             else
                                             {
-                                                string w = j.Value.ToString();
-                                                if (w == "")
+                                                string valueField = j.Value.ToString();
+                                                if (valueField == "")
                                                 {
-                                                    w = "NULL";
+                                                    valueField = "NULL";
                                                 }
                                                 else
                                                 {
-                                                    w = (w ?? "").ToString();
-                                                    massElemenstSch[znIndex, 1] = w;
+                                                    valueField = (valueField ?? "").ToString();
+                                                    massElementsSch[znIndex, 1] = valueField;
                                                 }
                                             }
                                         }
@@ -376,7 +376,7 @@ namespace BI_data
                     if (!Success)
                     {
                         //Если нахождения события в битриксе не произошло, все равно помечаем, что событие нужно добавить
-                        int poz = 0;
+                        int retryUpdate = 0;
                         int fails = 0;
                         string otv = "";
 
@@ -384,11 +384,11 @@ namespace BI_data
                         {
                             // Each ID gets its own budget of 21 failed attempts and the values
                             // read for that element.
-                            foreach (string item2 in idObn)
+                            foreach (string elementId in idObn)
                             {
-                                poz = 0;
-                                massElemenstSch = massElemenstIds[idObn.IndexOf(item2)];
-                                string url = "https://" + Domen + "/rest/lists.element.update?auth=" + dtBTX[znDomen, 2] + "&IBLOCK_TYPE_ID=" + sposobiby + "&IBLOCK_ID=" + mass[comboBox4.SelectedIndex] + "&ELEMENT_ID=" + item2;
+                                retryUpdate = 0;
+                                massElementsSch = massElementsIds[idObn.IndexOf(elementId)];
+                                string url = "https://" + Domen + "/rest/lists.element.update?auth=" + dtBTX[znDomen, 2] + "&IBLOCK_TYPE_ID=" + sposobiby + "&IBLOCK_ID=" + mass[comboBox4.SelectedIndex] + "&ELEMENT_ID=" + elementId;
 
                                 // Fields not listed in listBox2 take the grid value. Listed,
                                 // protected fields resend the value read from the server at the
@@ -400,12 +400,12 @@ namespace BI_data
                                         url = url + "&fields[" + massField[j] + "]=" + Uri.EscapeDataString(dataGridView2.Rows[i].Cells[j].Value.ToString().Trim());
                                         continue;
                                     }
-                                    url = url + "&fields[" + massField[j] + "]=" + Uri.EscapeDataString(massElemenstSch[j, 1] ?? "");
+                                    url = url + "&fields[" + massField[j] + "]=" + Uri.EscapeDataString(massElementsSch[j, 1] ?? "");
                                 }
 
                                 do
                                 {
-                                    if (poz > 20)
+                                    if (retryUpdate > 20)
                                     {
                                         textBox4.Text = textBox4.Text + "Ошибка выполнения запроса обновления. Пропускается: Строка " + (i + 1) + "(" + otv + ")" + Environment.NewLine;
                                         Success = true;
@@ -426,7 +426,7 @@ namespace BI_data
                                         // Update retries wait 500 ms between attempts. The add
                                         // loops retry immediately.
                                         Thread.Sleep(500);
-                                        poz++;
+                                        retryUpdate++;
                                         continue;
                                     }
 
@@ -439,7 +439,7 @@ namespace BI_data
                                     catch (Exception ex)
                                     {
                                         response.Close();
-                                        poz++;
+                                        retryUpdate++;
                                         Thread.Sleep(500);
                                         otv = ex.Message;
                                         continue;
@@ -458,7 +458,7 @@ namespace BI_data
                                     if (result.result != null)
                                     {
                                         otv = result.result;
-                                        otv = "Строка " + (i + 1) + ": Обновлен элемент (" + item2 + ")";
+                                        otv = "Строка " + (i + 1) + ": Обновлен элемент (" + elementId + ")";
                                         textBox4.Text = textBox4.Text + otv + Environment.NewLine;
                                     }
                                     else
@@ -474,10 +474,10 @@ namespace BI_data
                         else
                         {
                             //Добавляем элемент в битрикс
-                            string item = Guid.NewGuid().ToString().Replace("-", "");
+                            string elementCode = Guid.NewGuid().ToString().Replace("-", "");
                             // This add is the same as in the plain-add branch, but its failures
                             // are logged together with the last error text in otv.
-                            string url = "https://" + Domen + "/rest/lists.element.add?auth=" + dtBTX[znDomen, 2] + "&IBLOCK_TYPE_ID=" + sposobiby + "&IBLOCK_ID=" + mass[comboBox4.SelectedIndex] + "&ELEMENT_CODE=" + item;
+                            string url = "https://" + Domen + "/rest/lists.element.add?auth=" + dtBTX[znDomen, 2] + "&IBLOCK_TYPE_ID=" + sposobiby + "&IBLOCK_ID=" + mass[comboBox4.SelectedIndex] + "&ELEMENT_CODE=" + elementCode;
                             for (int j = 0; j < dataGridView2.ColumnCount; j++)
                             {
                                 if (listBox2.Items.IndexOf(listBox3.Items[j].ToString()) == -1)

@@ -32,65 +32,65 @@ namespace BI_data
             statusBox_Console.Text = "";
             textBox4.Text = "";
             // СВЯЗИ доменов с токенами
-            string v_careDomain = c_DOMAIN;
+            string v_currentDomain = c_DOMAIN;
             // Позиция в массиве
             int v_indexDomain = -1;
             // Scans dtBTX for the row that belongs to the current domain. The scan stops at the
             // first row with an empty first cell. If several rows match, the last one wins. If
             // none match, v_indexDomain stays -1.
-            for (int vc1_I = 0; vc1_I < dtBTX.Length / maxColumnDtBTX; vc1_I++)
+            for (int v_indexBTX = 0; v_indexBTX < dtBTX.Length / maxColumnDtBTX; v_indexBTX++)
             {
-                if (dtBTX[vc1_I, 0] == null)
+                if (dtBTX[v_indexBTX, 0] == null)
                 {
                     break;
                 }
-                if (dtBTX[vc1_I, 0].ToString() == v_careDomain)
+                if (dtBTX[v_indexBTX, 0].ToString() == v_currentDomain)
                 {
-                    v_indexDomain = vc1_I;
+                    v_indexDomain = v_indexBTX;
                 }
             }
             // проверка если токен просрочен, ставим на паузу
-            if ((DateTime)dtBTX[v_indexDomain, 10] < DateTime.Now) SleepToken(v_careDomain, true);
+            if ((DateTime)dtBTX[v_indexDomain, 10] < DateTime.Now) SleepToken(v_currentDomain, true);
             // тип информационного блока-инфоблок
             string v_IBLOCK_TYPE_ID = c_IBLOCK_TYPE_ID;
             // This flag decides the import mode. With true, rows are matched on c_ID_UPDATE and
             // existing elements are updated. With false, every row is added as a new element.
             bool v_useCodeElement = true;
             // проход по всей таблице
-            int vc15_I;
+            int v_rowIndex;
             if (v_useCodeElement == false)
             {
-                for (vc15_I = 0; vc15_I < dr.Rows.Count; vc15_I++)
+                for (v_rowIndex = 0; v_rowIndex < dr.Rows.Count; v_rowIndex++)
                 {
                     int v_retryLoadData = 0;
                     string v_errorMessage = "";
                     // The element code is made once for the row, so a retried add sends the code
                     // of the earlier try and the portal refuses a second element. Example: a
                     // 36-character GUID minus its 4 hyphens gives 32 hex characters.
-                    string v_CodeUPDATE = Guid.NewGuid().ToString().Replace("-", "");
+                    string v_elementCode = Guid.NewGuid().ToString().Replace("-", "");
                     while (true)
                     {
                         // будем перебирать все значения. формируем адрес запроса
-                        string v_request = "https://" + v_careDomain + "/rest/lists.element.add?auth=" + dtBTX[v_indexDomain, 2] + "&IBLOCK_TYPE_ID=" + v_IBLOCK_TYPE_ID + "&IBLOCK_ID=" + c_IBLOCK_ID + "&ELEMENT_CODE=" + v_CodeUPDATE;
+                        string v_request = "https://" + v_currentDomain + "/rest/lists.element.add?auth=" + dtBTX[v_indexDomain, 2] + "&IBLOCK_TYPE_ID=" + v_IBLOCK_TYPE_ID + "&IBLOCK_ID=" + c_IBLOCK_ID + "&ELEMENT_CODE=" + v_elementCode;
 
                         // The counter is checked before each request and starts at 0, so a row
                         // gets 21 failed attempts (counts 0 to 20) before it is skipped.
                         if (v_retryLoadData > 20)
                         {
-                            int v_rowNumber = vc15_I + 1;
+                            int v_rowNumber = v_rowIndex + 1;
                             textBox4.Text += "Ошибка выполнения запроса добавления. Пропускается: Строка " + v_rowNumber + Environment.NewLine + v_errorMessage + Environment.NewLine;
                             statusBox_Console.Text += DateTime.Now.ToString() + " -> Ошибка выполнения запроса добавления. Пропускается: Строка " + v_rowNumber + Environment.NewLine + v_errorMessage + Environment.NewLine;
                             break;
                         }
 
-                        for (int vc13_I = 0; vc13_I < dr.Columns.Count; vc13_I++)
+                        for (int v_columnIndex = 0; v_columnIndex < dr.Columns.Count; v_columnIndex++)
                         {
                             // The column index is shared by listBox3, massField and the row's
                             // ItemArray, so the three must stay in the same order. A column is
                             // sent only when its header is not listed in listBox2.
-                            if (listBox2.Items.IndexOf(listBox3.Items[vc13_I].ToString()) == -1)
+                            if (listBox2.Items.IndexOf(listBox3.Items[v_columnIndex].ToString()) == -1)
                             {
-                                v_request += "&fields[" + Uri.EscapeDataString(massField[vc13_I]) + "]=" + Uri.EscapeDataString(dr.Rows[vc15_I].ItemArray[vc13_I].ToString().Trim());
+                                v_request += "&fields[" + Uri.EscapeDataString(massField[v_columnIndex]) + "]=" + Uri.EscapeDataString(dr.Rows[v_rowIndex].ItemArray[v_columnIndex].ToString().Trim());
                             }
                         }
                         WebRequest webrequest = WebRequest.Create(v_request);
@@ -141,14 +141,14 @@ namespace BI_data
                         v_response = System.Text.RegularExpressions.Regex.Replace(v_response, @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
                         string v_message = "";
                         // Конвертируем строку в JSON для дальнейшего парсинга
-                        dynamic datasjl = JsonConvert.DeserializeObject(v_response);
+                        dynamic v_dataJson = JsonConvert.DeserializeObject(v_response);
                         // если ответ не равен нуль, то в ответе объект создан
-                        if (datasjl.result != null)
+                        if (v_dataJson.result != null)
                         {
                             // This value is overwritten by the log line on the next line.
-                            v_message = datasjl.result;
+                            v_message = v_dataJson.result;
                             // строка добавлена
-                            v_message = DateTime.Now.ToString() + " -> Строка " + (vc15_I + 1) + ": Добавлен новый элемент";
+                            v_message = DateTime.Now.ToString() + " -> Строка " + (v_rowIndex + 1) + ": Добавлен новый элемент";
                             // отображем информацию в консоль
                             textBox4.Text += v_message + Environment.NewLine;
                             statusBox_Console.Text += v_message + Environment.NewLine;
@@ -158,7 +158,7 @@ namespace BI_data
                         }
                         else
                         {
-                            v_message = DateTime.Now.ToString() + " -> Строка " + (vc15_I + 1) + ": Сервер вернул ошибку при добавлении объекта -> " + datasjl.error_description;
+                            v_message = DateTime.Now.ToString() + " -> Строка " + (v_rowIndex + 1) + ": Сервер вернул ошибку при добавлении объекта -> " + v_dataJson.error_description;
                             textBox4.Text += v_message + Environment.NewLine;
                             statusBox_Console.Text += v_message + Environment.NewLine;
                         }
@@ -183,8 +183,8 @@ namespace BI_data
                     v_massWrongField.Add(v_str);
                 }
                 // проверка по кода XML_ID из массива заголовок. предварительно собираем информацию из существующих элементов
-                vc15_I = 0;
-                while (vc15_I < dr.Rows.Count)
+                v_rowIndex = 0;
+                while (v_rowIndex < dr.Rows.Count)
                 {
                     // количество элементов в таблице 1000
                     string[,] v_requestElementJson = new string[1000, 2];
@@ -201,7 +201,7 @@ namespace BI_data
                         // set when the row is skipped, so the code below moves on to the next row.
                         if (v_retryGetData > 20)
                         {
-                            int v_rowNumber = vc15_I + 1;
+                            int v_rowNumber = v_rowIndex + 1;
                             textBox4.Text += "Ошибка выполнения запроса получения объекта. Пропускается: Строка " + v_rowNumber + Environment.NewLine;
                             statusBox_Console.Text += DateTime.Now.ToString() + " -> Ошибка выполнения запроса получения объекта. Пропускается: Строка " + v_rowNumber + Environment.NewLine;
                             v_success = true;
@@ -213,7 +213,7 @@ namespace BI_data
 
                         // Asks the portal for elements whose c_ID_UPDATE field equals this row's
                         // trimmed key value.
-                        v_request = "https://" + v_careDomain + "/rest/lists.element.get?auth=" + dtBTX[v_indexDomain, 2] + "&IBLOCK_TYPE_ID=" + v_IBLOCK_TYPE_ID + "&IBLOCK_ID=" + c_IBLOCK_ID + "&FILTER[" + c_ID_UPDATE + "]=" + Uri.EscapeDataString(dr.Rows[vc15_I].ItemArray[v_indexIdUpdate].ToString().Trim());
+                        v_request = "https://" + v_currentDomain + "/rest/lists.element.get?auth=" + dtBTX[v_indexDomain, 2] + "&IBLOCK_TYPE_ID=" + v_IBLOCK_TYPE_ID + "&IBLOCK_ID=" + c_IBLOCK_ID + "&FILTER[" + c_ID_UPDATE + "]=" + Uri.EscapeDataString(dr.Rows[v_rowIndex].ItemArray[v_indexIdUpdate].ToString().Trim());
 
                         WebRequest webrequest = WebRequest.Create(v_request);
                         HttpWebResponse v_resp = null;
@@ -252,10 +252,10 @@ namespace BI_data
                         // Convert muliple \u0022,1 character on line
                         v_response = System.Text.RegularExpressions.Regex.Replace(v_response, @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
                         // Конвертируем строку в JSON для дальнейшего парсинга
-                        dynamic datasjl;
+                        dynamic v_dataJson;
                         try
                         {
-                            datasjl = JsonConvert.DeserializeObject(v_response);
+                            v_dataJson = JsonConvert.DeserializeObject(v_response);
                         }
                         catch (JsonException)
                         {
@@ -264,13 +264,13 @@ namespace BI_data
                             continue;
                         }
                         // если ответ не равен нуль, то запрос выполнен
-                        if (datasjl.result != null)
+                        if (v_dataJson.result != null)
                         {
                             // если элемент найден то будем обновлять его поля
-                            if (datasjl.result.Count > 0)
+                            if (v_dataJson.result.Count > 0)
                             {
                                 // если в JSON ответе содержится больше одного экземпляра (отобрались одинаковые данные по разным элементам, то будем обновлять поля у всех элементов)
-                                foreach (var valueDataResult in datasjl.result)
+                                foreach (var valueDataResult in v_dataJson.result)
                                 {
                                     // будем перебирать поля на совпадения по массиву в котором содержаться значений
                                     int v_indexRequestElementJson = 0;
@@ -361,7 +361,7 @@ namespace BI_data
                         {
                             // The portal answered but reported an error. The row is logged and
                             // skipped without adding or updating.
-                            string v_message = DateTime.Now.ToString() + " -> Строка " + (vc15_I + 1) + ": Сервер вернул ошибку при получении объекта -> " + datasjl.error_description;
+                            string v_message = DateTime.Now.ToString() + " -> Строка " + (v_rowIndex + 1) + ": Сервер вернул ошибку при получении объекта -> " + v_dataJson.error_description;
                             textBox4.Text += v_message + Environment.NewLine;
                             statusBox_Console.Text += v_message + Environment.NewLine;
                             v_success = true;
@@ -373,34 +373,34 @@ namespace BI_data
                     // write.
                     if (v_success == true)
                     {
-                        vc15_I++;
+                        v_rowIndex++;
                         continue;
                     }
                     // если запрос верен
                     int v_retryUpdate = 0;
-                    int vc12_I = 0;
+                    int v_retryAdd = 0;
                     if (v_goAdd == false)
                     {
-                        foreach (string value in v_ListElementId)
+                        foreach (string v_elementId in v_ListElementId)
                         {
                             // у каждого элемента свои попытки и свои значения
                             v_retryUpdate = 0;
-                            v_requestElementJson = v_ListElementJson[v_ListElementId.IndexOf(value)];
+                            v_requestElementJson = v_ListElementJson[v_ListElementId.IndexOf(v_elementId)];
                             // строим запрос
-                            v_request = "https://" + v_careDomain + "/rest/lists.element.update?auth=" + dtBTX[v_indexDomain, 2] + "&IBLOCK_TYPE_ID=" + v_IBLOCK_TYPE_ID + "&IBLOCK_ID=" + c_IBLOCK_ID + "&ELEMENT_ID=" + value;
-                            for (int vc13_I = 0; vc13_I < dr.Columns.Count; vc13_I++)
+                            v_request = "https://" + v_currentDomain + "/rest/lists.element.update?auth=" + dtBTX[v_indexDomain, 2] + "&IBLOCK_TYPE_ID=" + v_IBLOCK_TYPE_ID + "&IBLOCK_ID=" + c_IBLOCK_ID + "&ELEMENT_ID=" + v_elementId;
+                            for (int v_columnIndex = 0; v_columnIndex < dr.Columns.Count; v_columnIndex++)
                             {
                                 // Columns not listed in listBox2 take the spreadsheet value.
                                 // Listed columns resend the value the element already has, so
                                 // those fields are not blanked by the update.
-                                if (listBox2.Items.IndexOf(listBox3.Items[vc13_I].ToString()) == -1)
+                                if (listBox2.Items.IndexOf(listBox3.Items[v_columnIndex].ToString()) == -1)
                                 {
-                                    v_request += "&fields[" + Uri.EscapeDataString(massField[vc13_I]) + "]=" + Uri.EscapeDataString(dr.Rows[vc15_I].ItemArray[vc13_I].ToString().Trim());
+                                    v_request += "&fields[" + Uri.EscapeDataString(massField[v_columnIndex]) + "]=" + Uri.EscapeDataString(dr.Rows[v_rowIndex].ItemArray[v_columnIndex].ToString().Trim());
                                     continue;
                                 }
                                 // v_requestElementJson is indexed by header position, which is the
                                 // same index used for massField.
-                                v_request += "&fields[" + Uri.EscapeDataString(massField[vc13_I]) + "]=" + Uri.EscapeDataString(v_requestElementJson[vc13_I, 1] ?? "");
+                                v_request += "&fields[" + Uri.EscapeDataString(massField[v_columnIndex]) + "]=" + Uri.EscapeDataString(v_requestElementJson[v_columnIndex, 1] ?? "");
                             }
 
                             while (true)
@@ -409,7 +409,7 @@ namespace BI_data
                                 // the loop moves to the next matched ID.
                                 if (v_retryUpdate > 20)
                                 {
-                                    int v_rowNumber = vc15_I + 1;
+                                    int v_rowNumber = v_rowIndex + 1;
                                     textBox4.Text += "Ошибка выполнения запроса обновления. Пропускается: Строка " + v_rowNumber + Environment.NewLine;
                                     statusBox_Console.Text += DateTime.Now.ToString() + " -> Ошибка выполнения запроса обновления. Пропускается: Строка " + v_rowNumber + Environment.NewLine;
                                     v_success = true;
@@ -452,19 +452,19 @@ namespace BI_data
                                 v_response = System.Text.RegularExpressions.Regex.Replace(v_response, @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
                                 string v_message = "";
                                 // Конвертируем строку в JSON для дальнейшего парсинга
-                                dynamic datasjl = JsonConvert.DeserializeObject(v_response);
+                                dynamic v_dataJson = JsonConvert.DeserializeObject(v_response);
                                 // если ответ не равен нуль, то объект обновлен
-                                if (datasjl.result != null)
+                                if (v_dataJson.result != null)
                                 {
-                                    v_message = datasjl.result;
-                                    v_message = DateTime.Now.ToString() + " -> Строка " + (vc15_I + 1) + ": Обновлен элемент (" + value + ")";
+                                    v_message = v_dataJson.result;
+                                    v_message = DateTime.Now.ToString() + " -> Строка " + (v_rowIndex + 1) + ": Обновлен элемент (" + v_elementId + ")";
                                     textBox4.Text += v_message + Environment.NewLine;
                                     statusBox_Console.Text += v_message + Environment.NewLine;
                                     Application.DoEvents();
                                 }
                                 else
                                 {
-                                    v_message = DateTime.Now.ToString() + " -> Строка " + (vc15_I + 1) + ": Сервер вернул ошибку при обновлении объекта -> " + datasjl.error_description;
+                                    v_message = DateTime.Now.ToString() + " -> Строка " + (v_rowIndex + 1) + ": Сервер вернул ошибку при обновлении объекта -> " + v_dataJson.error_description;
                                     textBox4.Text += v_message + Environment.NewLine;
                                     statusBox_Console.Text += v_message + Environment.NewLine;
                                 }
@@ -475,24 +475,24 @@ namespace BI_data
                     else
                     {
                         // добавление элемента
-                        string v_CodeUPDATE = Guid.NewGuid().ToString().Replace("-", "");
+                        string v_elementCode = Guid.NewGuid().ToString().Replace("-", "");
                         // будем перебирать все значения. формируем адрес запроса
-                        v_request = "https://" + v_careDomain + "/rest/lists.element.add?auth=" + dtBTX[v_indexDomain, 2] + "&IBLOCK_TYPE_ID=" + v_IBLOCK_TYPE_ID + "&IBLOCK_ID=" + c_IBLOCK_ID + "&ELEMENT_CODE=" + v_CodeUPDATE;
+                        v_request = "https://" + v_currentDomain + "/rest/lists.element.add?auth=" + dtBTX[v_indexDomain, 2] + "&IBLOCK_TYPE_ID=" + v_IBLOCK_TYPE_ID + "&IBLOCK_ID=" + c_IBLOCK_ID + "&ELEMENT_CODE=" + v_elementCode;
 
-                        for (int vc13_I = 0; vc13_I < dr.Columns.Count; vc13_I++)
+                        for (int v_columnIndex = 0; v_columnIndex < dr.Columns.Count; v_columnIndex++)
                         {
-                            if (listBox2.Items.IndexOf(listBox3.Items[vc13_I].ToString()) == -1)
+                            if (listBox2.Items.IndexOf(listBox3.Items[v_columnIndex].ToString()) == -1)
                             {
-                                v_request += "&fields[" + Uri.EscapeDataString(massField[vc13_I]) + "]=" + Uri.EscapeDataString(dr.Rows[vc15_I].ItemArray[vc13_I].ToString().Trim());
+                                v_request += "&fields[" + Uri.EscapeDataString(massField[v_columnIndex]) + "]=" + Uri.EscapeDataString(dr.Rows[v_rowIndex].ItemArray[v_columnIndex].ToString().Trim());
                             }
                         }
                         while (true)
                         {
-                            // vc12_I serves as the retry counter for the add. It allows the same
+                            // v_retryAdd serves as the retry counter for the add. It allows the same
                             // 21 attempts as the other request loops.
-                            if (vc12_I > 20)
+                            if (v_retryAdd > 20)
                             {
-                                int v_rowNumber = vc15_I + 1;
+                                int v_rowNumber = v_rowIndex + 1;
                                 textBox4.Text += "Ошибка выполнения запроса добавления. Пропускается: Строка " + v_rowNumber + Environment.NewLine;
                                 statusBox_Console.Text += DateTime.Now.ToString() + " -> Ошибка выполнения запроса добавления. Пропускается: Строка " + v_rowNumber + Environment.NewLine;
                                 break;
@@ -513,7 +513,7 @@ namespace BI_data
                                 if (v_resp != null) v_resp.Close();
                                 // если токен устарел то получим ошибку 401
                                 // делаем +1 попыток и пытаемся запросить данные заново
-                                vc12_I++;
+                                v_retryAdd++;
                                 continue;
                             }
 
@@ -527,7 +527,7 @@ namespace BI_data
                             {
                                 v_resp.Close();
                                 // делаем +1 попыток и пытаемся запросить данные заново
-                                vc12_I++;
+                                v_retryAdd++;
                                 continue;
                             }
 
@@ -537,14 +537,14 @@ namespace BI_data
                             // Convert muliple \u0022,1 character on line
                             v_response = System.Text.RegularExpressions.Regex.Replace(v_response, @"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
                             // Конвертируем строку в JSON для дальнейшего парсинга
-                            dynamic datasjl = JsonConvert.DeserializeObject(v_response);
+                            dynamic v_dataJson = JsonConvert.DeserializeObject(v_response);
                             // если ответ не равен нуль, то в ответе объект создан
                             string v_message = "";
-                            if (datasjl.result != null)
+                            if (v_dataJson.result != null)
                             {
-                                v_message = datasjl.result;
+                                v_message = v_dataJson.result;
                                 // строка добавлена
-                                v_message = DateTime.Now.ToString() + " -> Строка " + (vc15_I + 1) + ": Добавлен новый элемент";
+                                v_message = DateTime.Now.ToString() + " -> Строка " + (v_rowIndex + 1) + ": Добавлен новый элемент";
                                 // отображем информацию в консоль
                                 textBox4.Text += v_message + Environment.NewLine;
                                 statusBox_Console.Text += v_message + Environment.NewLine;
@@ -552,7 +552,7 @@ namespace BI_data
                             }
                             else
                             {
-                                v_message = DateTime.Now.ToString() + " -> Строка " + (vc15_I + 1) + ": Сервер вернул ошибку при добавлении объекта -> " + datasjl.error_description;
+                                v_message = DateTime.Now.ToString() + " -> Строка " + (v_rowIndex + 1) + ": Сервер вернул ошибку при добавлении объекта -> " + v_dataJson.error_description;
                                 textBox4.Text += v_message + Environment.NewLine;
                                 statusBox_Console.Text += v_message + Environment.NewLine;
                             }
@@ -560,7 +560,7 @@ namespace BI_data
                         }
                     }
                     // The row advances only after its update or add loop has finished.
-                    vc15_I++;
+                    v_rowIndex++;
                 }
             }
         }

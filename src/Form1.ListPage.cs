@@ -23,14 +23,14 @@ namespace BI_data
         /// </summary>
         private void SynhronBitrixSelectedElem(object x, string TypeIB = "", string IBLOCK_ID = "")
         {
-            string str = x.ToString();
+            string domain = x.ToString();
             int strok = -1;
             // Rows are scanned until the first null in column 0. If several rows share the domain,
             // the last match wins. If none matches, strok stays -1 and the indexing below throws.
             for (int i = 0; i < (dtBTX.Length / maxColumnDtBTX); i++)
             {
                 if (dtBTX[i, 0] == null) break;
-                if (dtBTX[i, 0].ToString() == str)
+                if (dtBTX[i, 0].ToString() == domain)
                 {
                     strok = i;   // т.е. определили выбранную строку.
                 }
@@ -55,7 +55,7 @@ namespace BI_data
 
             if (IBLOCK_ID == "")
                 IBLOCK_ID = mass[comboBox4.SelectedIndex];
-            string uri = "https://" + str + "/rest/lists.field.get?" + "auth="
+            string uri = "https://" + domain + "/rest/lists.field.get?" + "auth="
                          + dtBTX[strok, 2] + "&IBLOCK_TYPE_ID=" + TypeIB
                          + "&IBLOCK_ID=" + IBLOCK_ID;
             WebRequest req = WebRequest.Create(uri);
@@ -122,9 +122,9 @@ namespace BI_data
                     {
                         // Fields without DISPLAY_VALUES_FORM, or with a non-object value there,
                         // throw here. The empty catch then stores an empty string for them.
-                        foreach (var stepon in field.DISPLAY_VALUES_FORM)
+                        foreach (var displayValue in field.DISPLAY_VALUES_FORM)
                         {
-                            combi += "ID: " + stepon.Name + "    Значение: " + (stepon.Value).ToString() + Environment.NewLine;
+                            combi += "ID: " + displayValue.Name + "    Значение: " + (displayValue.Value).ToString() + Environment.NewLine;
                         }
                     }
                     catch (System.Exception)
