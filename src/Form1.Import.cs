@@ -302,8 +302,6 @@ namespace BI_data
                                                         }
                                                         else
                                                         {
-                                                            valueProperty = (valueProperty ?? "").ToString();
-
                                                             if (valueProperty.Contains("{"))
                                                             {
                                                                 foreach (var i4 in i3)
@@ -320,7 +318,6 @@ namespace BI_data
                                                                             }
                                                                             else
                                                                             {
-                                                                                valueText = (valueText ?? "").ToString();
                                                                                 massElementsSch[znIndex, 1] = valueText;
                                                                             }
                                                                         }
@@ -346,7 +343,6 @@ namespace BI_data
                                                 }
                                                 else
                                                 {
-                                                    valueField = (valueField ?? "").ToString();
                                                     massElementsSch[znIndex, 1] = valueField;
                                                 }
                                             }
