@@ -154,7 +154,7 @@ namespace BI_data
         /// Синхронизация с Битрикс24 домена (пусто - выбранного в дереве): export false - списки
         /// типа из comboBox3 в comboBox4
         /// </summary>
-        internal void startBitrix24_synhron(string domain, bool export, bool b)
+        internal void startBitrix24_synhron(string domain, bool export, bool console)
         {
             if (domain == "") domain = treeView1.SelectedNode.Text;
             if (!export)

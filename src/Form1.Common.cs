@@ -25,7 +25,7 @@ namespace BI_data
         private List<Thread> thBitrix24List = new List<Thread>();
         private List<ChromiumWebBrowser> chrome_Bitrix24_objs = new List<ChromiumWebBrowser>();
         private SqlConnection connectSQL;
-        private NpgsqlConnection connectPostres;
+        private NpgsqlConnection connectPostgres;
         private MySqlConnection connectMySQL;
         private bool flag_EndExport = false;
         public bool Console_export = false;

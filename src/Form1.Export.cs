@@ -225,7 +225,7 @@ namespace BI_data
             string answer;
             using (response)
                 answer = new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
-            IDictionary<string, object> json = deserializationJsonToDinamic(answer);
+            IDictionary<string, object> json = deserializationJsonToDynamic(answer);
             if (json.ContainsKey("error"))
             {
                 WriteLog(method + ": " + json["error"] + " " + fieldBitrix24(json, "error_description"), true);

@@ -465,11 +465,11 @@ namespace BI_data
                 // connection string is built.
                 WriteLog("8", false);
                 NAME_ENTITY_GLOB_CONNECTION = "Server=" + BI_data.Properties.Settings.Default.Server + ";Port=" + BI_data.Properties.Settings.Default.Port + ";User ID=" + BI_data.Properties.Settings.Default.UserName + ";Password=" + DeShifrovka(BI_data.Properties.Settings.Default.PSW, "<encryption-password>", "<salt>", "SHA1", 2, "IV_PLACEHOLDER16", 256) + ";Database=" + dtBTX[find_idx, 12];
-                connectPostres = new NpgsqlConnection(NAME_ENTITY_GLOB_CONNECTION);
+                connectPostgres = new NpgsqlConnection(NAME_ENTITY_GLOB_CONNECTION);
 
                 try
                 {
-                    connectPostres.Open();
+                    connectPostgres.Open();
                 }
                 catch (Exception) {
          
@@ -480,7 +480,7 @@ namespace BI_data
                     return; 
                 }
 
-                NpgsqlCommand command = connectPostres.CreateCommand();
+                NpgsqlCommand command = connectPostgres.CreateCommand();
                 command_stat = command;
                 command_stat.CommandType = CommandType.Text;
 

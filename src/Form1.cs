@@ -1298,7 +1298,7 @@ namespace BI_data
         /// Returns an ExpandoObject so members can be read through dynamic access. Nested JSON
         /// objects also become ExpandoObject, and arrays become List&lt;object&gt;.
         /// </summary>
-        dynamic deserializationJsonToDinamic(string json)
+        dynamic deserializationJsonToDynamic(string json)
         {
             return JsonConvert.DeserializeObject<ExpandoObject>(json);
 
