@@ -93,7 +93,7 @@ namespace BI_data
             answer = answer.Replace(@"\u0022", @"\""");
 
             answer = Regex.Replace(answer, @"\\u([0-9A-Fa-f]{4})",
-                _ => ((char)Convert.ToInt32(_.Groups[1].Value, 16)).ToString());
+                m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
 
             dynamic jsonDT = JsonConvert.DeserializeObject(answer);
             // An error body, such as an expired token, has no result.
